@@ -1,0 +1,5 @@
+namespace DirtyTS.Core.Input
+{
+    /// <summary>What an unhandled Ctrl+key does.</summary>
+    public enum AppCommand { NextTab, PreviousTab, FocusFilter, CloseTab }
+}
