@@ -54,7 +54,7 @@ public partial class App : Application
     private bool _settingsUnbackedUp;
     /// <summary>
     /// True when connections.json was damaged and no backup copy exists; it forces the backup pause
-    /// with the DataFileDamaged reason in UpdateBackupGuards and rules out resuming.
+    /// with the DataDamaged reason in UpdateBackupGuards and rules out resuming.
     /// </summary>
     private bool _connectionsUnrecoverable;
     /// <summary>
@@ -169,11 +169,11 @@ public partial class App : Application
         // Saving stays allowed unless the file is damaged and no copy was made. Loaded or fresh:
         // true. Damaged with a copy: true, since overwriting loses nothing. Damaged without a
         // copy: false, and _settingsUnbackedUp records that for the rest of the session.
-        CanSaveSettings = settingsLoad.Status != LoadStatus.Damaged || settingsLoad.BackupPath is not null;
+        CanSaveSettings = settingsLoad.Status != LoadStatus.Corrupt || settingsLoad.BackupPath is not null;
         _settingsUnbackedUp = !CanSaveSettings;
 
         var settingsDamaged = false;
-        if (settingsLoad.Status == LoadStatus.Damaged)
+        if (settingsLoad.Status == LoadStatus.Corrupt)
         {
             unreadableFiles.Add("settings.json");
             dataWarnings.Add("settings.json could not be read; defaults are used." +
@@ -221,7 +221,7 @@ public partial class App : Application
         Paths = AppDataPaths.ForSettings(Settings);
 
         // If the configured data folder isn't reachable (network drive off, folder deleted),
-        // give it a chance to come back before settling for a read-only session.
+        // give it a chance to come back; the user may exit instead.
         var sessionWritable = settingsDamaged || Paths.IsDefaultDataRoot || DataFolderOfflineDialog.FolderExistsWithin(Paths.DataRoot);
         if (!sessionWritable)
         {
@@ -231,7 +231,10 @@ public partial class App : Application
             sessionWritable = DataFolderOfflineDialog.WaitForFolder(Paths.DataRoot);
             if (!sessionWritable)
             {
-                AppLog.Write("starting read-only without the data folder");
+                // The dialog's Exit: leave DirtyTS.
+                AppLog.Write("data folder not reachable; exiting");
+                Shutdown();
+                return;
             }
         }
         // limited is true only when the folder is reachable and settings weren't refused. It alone
@@ -243,11 +246,11 @@ public partial class App : Application
 
         ConnectionStore = new ConnectionStore(Paths.Connections);
         var connectionsSaveable = true;
-        // In a read-only session the disk isn't touched: an empty document with Fresh status
+        // In a read-only session the disk isn't touched: an empty document with NewFile status
         // stands in, so none of the damaged-file branches below fire.
-        var connResult = limited ? ConnectionStore.Load() : new LoadResult<ConnectionDocument>(new ConnectionDocument(), LoadStatus.Fresh, null, null);
+        var connResult = limited ? ConnectionStore.Load() : new LoadResult<ConnectionDocument>(new ConnectionDocument(), LoadStatus.NewFile, null, null);
         var doc = connResult.Value;
-        if (connResult.Status == LoadStatus.Damaged)
+        if (connResult.Status == LoadStatus.Corrupt)
         {
             // With a copy made, the damaged file may be overwritten, so saving stays on and the
             // user starts from an empty list.
@@ -266,7 +269,7 @@ public partial class App : Application
             }
         }
 
-        if (connResult.Status == LoadStatus.Damaged)
+        if (connResult.Status == LoadStatus.Corrupt)
         {
             unreadableFiles.Add("connections.json");
         }
@@ -275,7 +278,7 @@ public partial class App : Application
 
         // A data folder that was used before but is now empty isn't a backup the user means
         // to overwrite with an empty tree.
-        var dataFolderMissing = limited && connResult.Status == LoadStatus.Fresh
+        var dataFolderMissing = limited && connResult.Status == LoadStatus.NewFile
             && !Paths.IsDefaultDataRoot && DataFolderUsedBefore();
 
         // Its Status is read right after construction, with no separate load call.
@@ -295,7 +298,7 @@ public partial class App : Application
         var wsStore = new WorkspaceStore(Paths.Workspace);
         var wsLoad = wsStore.Load();
         var workspaceSaveable = true;
-        if (wsLoad.Status == LoadStatus.Damaged)
+        if (wsLoad.Status == LoadStatus.Corrupt)
         {
             unreadableFiles.Add("workspace.json");
             if (wsLoad.BackupPath is not null)
@@ -328,7 +331,7 @@ public partial class App : Application
             }
             if (knownHosts.TakeLoadWarning() is { } knownHostsWarning)
             {
-                knownHostsStatus = LoadStatus.Damaged;
+                knownHostsStatus = LoadStatus.Corrupt;
                 unreadableFiles.Add("known_hosts.json");
                 dataWarnings.Add(knownHostsWarning);
             }
@@ -366,11 +369,11 @@ public partial class App : Application
         {
             tree.Expansion.Prune(tree.Index.AllNodes().OfType<Folder>().Select(f => f.Id));
         }
-        _connectionsUnrecoverable = connResult.Status == LoadStatus.Damaged && connResult.BackupPath is null;
+        _connectionsUnrecoverable = connResult.Status == LoadStatus.Corrupt && connResult.BackupPath is null;
 
         var damagedList = new List<string>();
-        if (connResult.Status == LoadStatus.Damaged) damagedList.Add("connections.json");
-        if (knownHostsStatus == LoadStatus.Damaged) damagedList.Add("known_hosts.json");
+        if (connResult.Status == LoadStatus.Corrupt) damagedList.Add("connections.json");
+        if (knownHostsStatus == LoadStatus.Corrupt) damagedList.Add("known_hosts.json");
         // Example: both files damaged gives "connections.json and known_hosts.json"; none gives
         // null.
         _damagedDataFiles = damagedList.Count > 0 ? string.Join(" and ", damagedList) : null;
@@ -415,7 +418,7 @@ public partial class App : Application
         // Needs Backup assigned, since it passes the pause state to it.
         UpdateBackupGuards();
         // With no backup password and no backup file present, a backup is requested at once.
-        if (Backup.Status.State == BackupState.NoPassword && Backup.BackupFileMissing())
+        if (Backup.Status.State == BackupState.Off_NoPassword && Backup.BackupFileMissing())
         {
             Backup.Request();
         }
@@ -752,13 +755,13 @@ public partial class App : Application
     /// </summary>
     public void UpdateBackupGuards()
     {
-        // An unrecoverable connections file overrides any stored reason with DataFileDamaged.
-        var reason = _connectionsUnrecoverable ? BackupPauseReason.DataFileDamaged : Settings.BackupPauseReason.GetValueOrDefault();
+        // An unrecoverable connections file overrides any stored reason with DataDamaged.
+        var reason = _connectionsUnrecoverable ? BackupPauseReason.DataDamaged : Settings.BackupPauseReason.GetValueOrDefault();
         // Paused when settings say so or connections are unrecoverable; the detail is the data
-        // root for MissingRemoteData and the damaged-file list for any other reason.
+        // root for ConnectionsMissing and the damaged-file list for any other reason.
         Backup?.UpdateGuards(
             Settings.BackupResumeNeeded || _connectionsUnrecoverable,
-            reason == BackupPauseReason.MissingRemoteData ? Paths!.DataRoot : _damagedDataFiles,
+            reason == BackupPauseReason.ConnectionsMissing ? Paths!.DataRoot : _damagedDataFiles,
             reason,
             readOnly: !IsSessionWritable);
     }
@@ -771,14 +774,14 @@ public partial class App : Application
     {
         get
         {
-            // Example: paused with state Failed gives false; paused with state Paused gives true.
+            // Example: paused with state Failed gives false; paused with a Paused_ state for its reason gives true.
             // Without a Backup controller the state is null and the result false.
             var resumable = Settings.BackupResumeNeeded && !_connectionsUnrecoverable;
             if (resumable)
             {
                 var state = Backup?.Status.State;
-                resumable = state == BackupState.Idle ||
-                    state is BackupState.NotReachable or BackupState.Paused;
+                resumable = state == BackupState.Ok ||
+                    state is BackupState.Paused_DataDamaged or BackupState.Paused_PasswordsMissing or BackupState.Paused_ConnectionsMissing;
             }
             return resumable;
         }

@@ -1,6 +1,6 @@
 /*
- * Lists backup states: off without a password, ok, failed, or paused for one of five named
- * reasons.
+ * Lists backup states: off without a password, ok, changes pending, failed, or paused for one of
+ * five named reasons.
  */
 namespace DirtyTS.Core.Backup
 {
@@ -13,6 +13,8 @@ namespace DirtyTS.Core.Backup
         Ok,
         Failed,
         Paused_PasswordsMissing,
-        Paused_ConnectionsMissing
+        Paused_ConnectionsMissing,
+        /// <summary>Backups are on and a requested one is waiting to be written.</summary>
+        PendingChanges
     }
 }

@@ -359,7 +359,7 @@ public static class RoyalImporter
 
     /// <summary>
     /// Looks for the key file among the paths the export carries: the
-    /// credential's key file, then the connection's own private key path. The
+    /// credential's key file (only in key mode 1), then the connection's own private key path. The
     /// first one that exists is used; if none does, the first is reported missing.
     /// </summary>
     static void MapKeyPath(Connection conn, RoyalObject o, string path, Func<string, bool> fileExists, ImportReport report)
@@ -368,8 +368,6 @@ public static class RoyalImporter
         // Candidates keep this order, and the first one that fileExists accepts is used. With no
         // candidate at all, nothing is counted or reported.
         if (o.CredentialKeyMode == 1 && !string.IsNullOrWhiteSpace(o.CredentialKeyFile))
-            candidates.Add(o.CredentialKeyFile!);
-        if (!string.IsNullOrWhiteSpace(o.CredentialKeyFile))
             candidates.Add(o.CredentialKeyFile!);
         if (!string.IsNullOrWhiteSpace(o.PrivateKeyPath))
             candidates.Add(o.PrivateKeyPath!);

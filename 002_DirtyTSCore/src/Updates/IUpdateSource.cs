@@ -23,20 +23,4 @@ namespace DirtyTS.Core.Updates
         /// <c>null</c> if nothing has been staged yet.</summary>
         string? PendingVersion { get; }
     }
-
-    /// <summary>What an update check or download came to.</summary>
-    public enum UpdateStatusKind
-    {
-        /// <summary>This copy wasn't installed by the installer.</summary>
-        NotInstalled,
-
-        /// <summary>No newer version is available.</summary>
-        UpToDate,
-
-        /// <summary>A newer version was downloaded and staged.</summary>
-        Downloaded,
-
-        /// <summary>The update service couldn't be reached or read.</summary>
-        CouldNotCheck
-    }
 }

@@ -8,6 +8,7 @@ namespace DirtyTS.Core.Wt
     /// <summary>The installed WSL distributions.</summary>
     public interface IWslDistros
     {
-        IReadOnlyList<string> Names();
+        /// <summary>The distribution names, or null when the list couldn't be read.</summary>
+        IReadOnlyList<string>? Names();
     }
 }

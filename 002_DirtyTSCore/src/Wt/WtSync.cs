@@ -3,39 +3,13 @@
  * result. Plan builds the new child list without mutating anything: refreshed tiles are replaced
  * by snapshot copies, profiles whose ids are unknown in the tree become new connections, and
  * tracked tiles are re-sorted into the read's order while other children keep their slots. Removal
- * takes two calls: a tile missing once only appears in KeptIds, and it is removed when a later
+ * takes two calls: a tile missing once only appears in AwaitingRemoval, and it is removed when a later
  * call receives those ids as previouslyAbsent and finds the tile missing again.
  */
 using DirtyTS.Core.Model;
 using DirtyTS.Core.Tree;
 
 namespace DirtyTS.Core.Wt;
-
-/// <summary>What one reconciliation of a managed folder with Windows Terminal's profiles changes.</summary>
-/// <param name="Added">Local connections for profiles no tile tracks yet, in Windows Terminal order.</param>
-/// <param name="ReplacedFromGuid">Each tile whose profile changed, with the refreshed copy that takes its place.</param>
-/// <param name="Removed">Tiles whose profile was missing from this read and from the one before it.</param>
-/// <param name="Children">Every child of the folder after it, in the order to put them in.</param>
-/// <param name="Changed">The existing tiles had to be reordered.</param>
-/// <param name="KeptIds">Profile ids missing from this read whose tiles were kept for now; the next call
-/// takes them as its previously absent ids.</param>
-public sealed record WtSyncPlan(
-    IReadOnlyList<Connection> Added,
-    IReadOnlyList<(Connection Folder, Connection From)> ReplacedFromGuid,
-    IReadOnlyList<Connection> Removed,
-    IReadOnlyList<TreeNode> Children,
-    bool Changed,
-    IReadOnlySet<Guid> KeptIds)
-{
-    public bool IsEmpty => !Changed && Added.Count == 0 && ReplacedFromGuid.Count == 0 && Removed.Count == 0;
-
-    /// <summary>
-    /// Returned for any read that isn't Ok. Its KeptIds is empty, so a caller that passes KeptIds
-    /// on to the next call restarts every pending removal. IsEmpty ignores KeptIds, so a plan with
-    /// nothing to apply can still hold ids that must be passed on.
-    /// </summary>
-    public static WtSyncPlan Empty { get; } = new([], [], [], [], false, new HashSet<Guid>());
-}
 
 /// <summary>
 /// Reconciles a managed folder with what <see cref="WtReader"/> found.

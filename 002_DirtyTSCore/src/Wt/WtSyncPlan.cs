@@ -14,6 +14,13 @@ namespace DirtyTS.Core.Wt;
 /// removes and child order. Diffing by guid is what helps other tools leave it alone: entries
 /// without an annex counterpart are never touched.
 /// </summary>
+/// <param name="Adds">Local connections for profiles no tile tracks yet, in Windows Terminal order.</param>
+/// <param name="Updates">Each tile whose profile changed, with the refreshed copy that takes its place.</param>
+/// <param name="Removes">Tiles whose profile was missing from this read and from the one before it.</param>
+/// <param name="Children">Every child of the folder after it, in the order to put them in.</param>
+/// <param name="Reordered">The existing tiles had to be reordered.</param>
+/// <param name="AwaitingRemoval">Profile ids missing from this read whose tiles were kept for now; the next
+/// call takes them as its previously absent ids.</param>
 public sealed record WtSyncPlan(IReadOnlyList<Connection> Adds,
                                 IReadOnlyList<(Connection Existing, Connection Updated)> Updates,
                                 IReadOnlyList<Connection> Removes,
@@ -21,7 +28,9 @@ public sealed record WtSyncPlan(IReadOnlyList<Connection> Adds,
                                 IReadOnlySet<Guid> AwaitingRemoval)
 {
     /// <summary>
-    /// Shared instance whose collections are all empty and whose Reordered flag is false.
+    /// Shared instance whose collections are all empty and whose Reordered flag is false. Returned
+    /// for any read that isn't Ok. Its AwaitingRemoval is empty, so a caller that passes
+    /// AwaitingRemoval on to the next call restarts every pending removal.
     /// </summary>
     public static readonly WtSyncPlan Empty = new(Array.Empty<Connection>(),
                                                   Array.Empty<(Connection, Connection)>(),
@@ -30,7 +39,7 @@ public sealed record WtSyncPlan(IReadOnlyList<Connection> Adds,
 
     /// <summary>
     /// Children and AwaitingRemoval are not consulted, so a plan whose only content is guids
-    /// awaiting removal still counts as empty.
+    /// awaiting removal still counts as empty, yet still holds ids that must be passed on.
     /// </summary>
     public bool IsEmpty => Adds.Count == 0 && Updates.Count == 0 && Removes.Count == 0 && !Reordered;
     /// <summary>

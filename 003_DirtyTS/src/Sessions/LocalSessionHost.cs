@@ -40,8 +40,8 @@ namespace DirtyTS.Sessions;
 /// </para>
 ///
 /// <para>Drops are exactly two because exactly two can happen in a window: the process exited
-/// (<see cref="DropReason.Remote"/>, with the code and its message on screen), or a retired link's
-/// reader and watcher finally let go (<see cref="DropReason.Superseded"/>, so a replacement may
+/// (<see cref="DropReason.RemoteEnded"/>, with the code and its message on screen), or a retired link's
+/// reader and watcher finally let go (<see cref="DropReason.UserRequested"/>, so a replacement may
 /// connect). A start wedged in ConPTY keeps its terminal pinned to the <i>cancelled</i>
 /// <see cref="ConnectAsync"/> — never to <see cref="Retire"/>'s return — until the binary finishes a
 /// bounded teardown of its own, so a replacement connection cannot queue on a wedged start.</para>
@@ -71,7 +71,7 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
 
     Link? _link;                                                  // the one live link; dispatcher-owned
     /// <summary>
-    /// Incremented once per ConnectAsync attempt; Superseded drops and exit notices compare their
+    /// Incremented once per ConnectAsync attempt; UserRequested drops and exit notices compare their
     /// link's serial against it, so only the newest attempt's events take effect.
     /// </summary>
     int _serial;                                                  // links ever begun; dispatcher-owned
@@ -294,7 +294,7 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
         Retire(link, discard: true);
         // Disconnect is named as a drop: a manager that marked the host closed must unbind it. Say so
         // rather than letting the caller infer it from the release that this very teardown produces.
-        if (wasLive) ReportDrop(link, DropReason.Superseded);
+        if (wasLive) ReportDrop(link, DropReason.UserRequested);
         // Waits for all releases so far with the same bound as ConnectAsync, without a
         // cancellation token.
         await Task.WhenAny(_released, Task.Delay(TeardownWait));
@@ -378,7 +378,7 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
         var exitText = code is { } c2 ? LocalLaunch.ExitText(c2) : "Exited";
         // Both this watcher and OnPumpEnded may report; ReportDrop lets only the first one that
         // still owns the live link retire it.
-        ReportDrop(link, DropReason.Remote, exitText,
+        ReportDrop(link, DropReason.RemoteEnded, exitText,
                    code is { } c3 ? LocalLaunch.ExitNotice(c3) : "[process exited]");
     }
 
@@ -392,11 +392,11 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
         // code; only otherwise does the pump report that the console ended.
         if (link.Process?.WaitForExit(ExitCodeWait) == true) return;   // the watcher still owns the notice
         AppLog.Write(error is null ? _tag + " console output ended" : _tag + " console I/O failed: " + AppLog.Describe(error));
-        ReportDrop(link, DropReason.Remote, "The console ended", "[the console ended]");
+        ReportDrop(link, DropReason.RemoteEnded, "The console ended", "[the console ended]");
     }
 
     /// <remarks>
-    /// A Superseded drop is delivered only while its link's serial is still the latest; any other drop
+    /// A UserRequested drop is delivered only while its link's serial is still the latest; any other drop
     /// only while its link is still the live one, which it then retires before the callback runs.
     /// </remarks>
     void ReportDrop(Link link, DropReason reason, string exitText = null, string notice = null)
@@ -406,9 +406,9 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
         _dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             if (_disposed) return;
-            if (reason == DropReason.Superseded)
+            if (reason == DropReason.UserRequested)
             {
-                // A Superseded drop is discarded if a newer ConnectAsync has begun since this
+                // A UserRequested drop is discarded if a newer ConnectAsync has begun since this
                 // link.
                 if (_serial != link.Serial) return;
             }

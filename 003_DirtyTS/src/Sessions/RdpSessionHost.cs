@@ -583,7 +583,7 @@ public sealed class RdpSessionHost : ISessionHost
         string? description = null;
         // The control's text description is fetched only for disconnects that map to a reason
         // other than None.
-        if (reason != DropReason.None)
+        if (reason != DropReason.UserRequested)
         {
             try { description = _ocx?.GetErrorDescription((uint)discReason, (uint)extended); }
             catch { }
@@ -608,8 +608,8 @@ public sealed class RdpSessionHost : ISessionHost
             _pendingConnect = null;
             tcs.TrySetException(reason switch
             {
-                DropReason.None => new OperationCanceledException("The connection attempt was cancelled."),
-                DropReason.Authentication => new SessionAuthException(described),
+                DropReason.UserRequested => new OperationCanceledException("The connection attempt was cancelled."),
+                DropReason.AuthFailed => new SessionAuthException(described),
                 _ => new InvalidOperationException(described),
             });
             return;
@@ -634,7 +634,7 @@ public sealed class RdpSessionHost : ISessionHost
             return;
         }
         // A fatal error in an established session is reported as a transport drop.
-        if (_live) ReportDrop(DropReason.Transport);
+        if (_live) ReportDrop(DropReason.Network);
     }
 
     private void ReportDrop(DropReason reason)

@@ -469,13 +469,13 @@ public sealed class SerialSessionHost : ISessionHost, ISessionTransport, IDispos
         // must come before the Closing check.
         if (link.UserDisconnect)
         {
-            ReportDrop(link, DropReason.UserDisconnect);
+            ReportDrop(link, DropReason.UserRequested);
             return;
         }
         // Ends caused by a reconnect or teardown are silent.
         if (link.Closing) return;
-        AppLog.Write($"{_tag} port {(error is null ? $"stream ended -> {DropReason.ConnectionLost}" : $"lost: {AppLog.Describe(error)} -> {DropReason.ConnectionLost}")}");
-        ReportDrop(link, DropReason.ConnectionLost);
+        AppLog.Write($"{_tag} port {(error is null ? $"stream ended -> {DropReason.Network}" : $"lost: {AppLog.Describe(error)} -> {DropReason.Network}")}");
+        ReportDrop(link, DropReason.Network);
     }
 
     private void ReportDrop(Link link, DropReason reason)
@@ -485,7 +485,7 @@ public sealed class SerialSessionHost : ISessionHost, ISessionTransport, IDispos
         _dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             if (_disposed) return;
-            if (reason == DropReason.UserDisconnect)
+            if (reason == DropReason.UserRequested)
             {
                 // Reported only if no newer link exists; for example, a user drop from link 3
                 // after a reconnect created link 4 is discarded.

@@ -403,7 +403,7 @@ public sealed class SshSessionHost : ISessionHost
                 // A hint is shown only when a passphrase was tried and failed.
                 string? hint = passphrase is null ? null : "That passphrase did not unlock the key.";
                 var result = PasswordPromptDialog.Ask(OwnerWindow(), new CredentialPromptRequest(
-                    DisplayName, _connection.Host, null, hint, RequirePassword: true, KeyPath: path));
+                    DisplayName, _connection.Host, null, hint, OfferSave: true, PassphraseForKey: path));
 
                 ct.ThrowIfCancellationRequested();
                 if (_disposed || link.Token.IsCancellationRequested) throw new OperationCanceledException(ct);
@@ -516,7 +516,7 @@ public sealed class SshSessionHost : ISessionHost
 
         switch (SshConnectFailure.Classify(attempt, ex))
         {
-            case SshConnectFailureKind.CancelledByUser:
+            case SshConnectFailureKind.Cancelled:
                 return new OperationCanceledException(ct);
 
             case SshConnectFailureKind.HostKeyChanged:
@@ -526,18 +526,18 @@ public sealed class SshSessionHost : ISessionHost
                 return new SessionRefusedException(
                     "The server's host key has changed. The connection was refused.");
 
-            case SshConnectFailureKind.HostKeyRejected:
+            case SshConnectFailureKind.HostKeyNotTrusted:
                 return new SessionRefusedException("The server's host key was not trusted.");
 
-            case SshConnectFailureKind.HostKeyPromptAbandoned:
+            case SshConnectFailureKind.HostKeyPromptExpired:
                 return new SessionRefusedException(
                     $"The connection ended while the host key prompt was open ({detail}). " +
                     "Click Reconnect to try again.");
 
-            case SshConnectFailureKind.CouldNotReachHost:
+            case SshConnectFailureKind.Refused:
                 return SshConnectFailure.Find<SessionRefusedException>(ex)!;
 
-            case SshConnectFailureKind.AuthClosed:
+            case SshConnectFailureKind.AuthFailed:
                 // Prefers a SessionAuthException raised by this code, then wraps SSH.NET's
                 // SshAuthenticationException, and otherwise explains that login stopped after the
                 // password went out.

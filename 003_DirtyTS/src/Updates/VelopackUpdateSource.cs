@@ -9,6 +9,7 @@
 using DirtyTS.Core.Updates;
 using Velopack;
 using Velopack.Sources;
+using IUpdateSource = DirtyTS.Core.Updates.IUpdateSource;
 
 namespace DirtyTS.Updates;
 

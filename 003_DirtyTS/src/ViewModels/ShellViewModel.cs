@@ -364,7 +364,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// <summary>May the rebind below arm a fresh connect with the resolved credential?</summary>
     private static bool ConnectsFresh(TabViewModel t) => t.Controller.State switch
     {
-        SessionState.Stored or SessionState.Restored or SessionState.Idle => true,
+        SessionState.Resting or SessionState.NotConnected => true,
         SessionState.Failed => !t.Controller.LastFailureWasAuth,
         _ => false,
     };
@@ -382,7 +382,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // keeps its own default instead of getting an explicit family.
         var resolved = (Family: familySource == "the built-in default" ? null : family,
             Points: TerminalFonts.ZoomedPoints(pointSize, t.ZoomDelta));
-        if (t.AppliedFont is { } applied && applied.Family == resolved.Family && applied.Points == resolved.Points)
+        if (t.AppliedFont is { } applied && applied.Family == resolved.Family && applied.Size == resolved.Points)
             return;
         t.Host.UpdateFont(resolved.Family, resolved.Points);
         t.AppliedFont = resolved;
@@ -455,11 +455,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return null;
         }
 
-        // The RdpPlugin and VncPlugin types get no automatic reconnect; every other type uses the
-        // default policy.
-        var policy = c.Type is ConnectionType.RdpPlugin or ConnectionType.VncPlugin
-            ? ReconnectPolicy.None
-            : ReconnectPolicy.Default;
+        var policy = ReconnectPolicy.Default;
         var controller = new SessionController(host, policy, IdleTimeoutFor(c), _time);
         var brush = TreeNodeViewModel.BrushFromHex(_tree.Index.EffectiveColor(c.Id));
         var tab = new TabViewModel(this, c, controller, host, cred, brush, _time)
@@ -503,7 +499,7 @@ public sealed partial class ShellViewModel : ObservableObject
         Activate(item);
         if (item is FolderTabViewModel folder) { FocusFolderTabLater(folder); return; }
         if (item is not TabViewModel tab) return;
-        if (!tab.AwaitingCredentials || tab.Controller.State is not (SessionState.Stored or SessionState.Restored)) return;
+        if (!tab.AwaitingCredentials || tab.Controller.State is not (SessionState.Resting or SessionState.NotConnected)) return;
         // No connect is queued while the window is hidden or the tab has left, and none when one
         // is already queued for this tab.
         if (!_windowShown || !Tabs.Contains(tab) || !_prompting.Add(tab)) return;
@@ -526,7 +522,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // A stored or restored tab is refreshed first, so a credential saved since restore can
         // clear AwaitingCredentials; if it still waits, nothing is shown.
-        if (t.Controller.State is SessionState.Stored or SessionState.Restored)
+        if (t.Controller.State is SessionState.Resting or SessionState.NotConnected)
         {
             Refresh(t);
             if (t.AwaitingCredentials) return;
@@ -557,14 +553,14 @@ public sealed partial class ShellViewModel : ObservableObject
             if (tab is not null && _windowShown)
             {
                 var s = tab.Controller.State;
-                if (s is SessionState.Stored or SessionState.Restored)
+                if (s is SessionState.Resting or SessionState.NotConnected)
                     AutoShow(tab);
             }
             return;
         }
         // Classified before the controller moves.
         var kind = tab is null
-            ? SwitchKind.Foldered
+            ? SwitchKind.Connected
             : PerfStats.Classify(tab.Controller.State, tab.AwaitingCredentials);
 
         // The previous tab stops being active; a session tab hides its content.
@@ -656,7 +652,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Zero means no direction; negative moves focus to the previous element, positive to the
         // next.
         if (direction == 0 || !Tabs.Contains(t)) return;
-        CommandRequested?.Invoke(direction < 0 ? AppCommand.FocusPrevious : AppCommand.FocusNext);
+        CommandRequested?.Invoke(direction < 0 ? AppCommand.PreviousTab : AppCommand.NextTab);
     }
 
     /// <summary>Tab drag left the strip; the app decides what that means based on the drop point.</summary>
@@ -730,9 +726,9 @@ public sealed partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// What reconnect means depends on the session state. A live session is disconnected and
-    /// retried, an idle or failed one is retried, and a stored or restored one is shown. A prompt
-    /// comes first when the credential is missing or was rejected, and cancelling it leaves the
-    /// session untouched.
+    /// retried, an idle, disconnected or failed one is retried, and a stored, restored or resting one
+    /// is shown. A prompt comes first when the credential is missing or was rejected, and
+    /// cancelling it leaves the session untouched.
     /// </summary>
     public async Task ReconnectAsync(TabViewModel t)
     {
@@ -756,7 +752,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 await c.RetryAsync();
                 break;
             }
-            case SessionState.Idle:
+            case SessionState.NotConnected:
+            case SessionState.Disconnected:
             {
                 Refresh(t);
                 if (t.AwaitingCredentials || NeedsPrompt(t.Connection, t.Credential))
@@ -774,8 +771,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 await c.RetryAsync();
                 break;
             }
-            case SessionState.Stored:
-            case SessionState.Restored:
+            case SessionState.Resting:
             {
                 Refresh(t);
                 if (t.AwaitingCredentials)

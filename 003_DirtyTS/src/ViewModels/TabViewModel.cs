@@ -158,9 +158,9 @@ public sealed partial class TabViewModel : TabItem
         {
             var before = State;
             Shell.Activate(this);
-            // Example: an Idle tab whose activation starts a dial moves to Connecting, so this
+            // Example: a NotConnected tab whose activation starts a dial moves to Connecting, so this
             // returns. A Failed or Disconnected tab always goes on to reconnect.
-            if (before is SessionState.Idle or SessionState.Waiting && State != before) return;
+            if (before is SessionState.NotConnected or SessionState.Resting && State != before) return;
         }
         await Shell.ReconnectAsync(this);
     }
@@ -169,10 +169,10 @@ public sealed partial class TabViewModel : TabItem
     private Task Disconnect() => Shell.DisconnectAsync(this);
 
     /// <summary>
-    /// Only Closed blocks reconnect; Failed, Disconnected, Idle and even Open allow it.
+    /// Only Closed blocks reconnect; Failed, Disconnected, NotConnected and even Connected allow it.
     /// </summary>
     private bool CanReconnect() => State != SessionState.Closed;
-    private bool CanDisconnect() => State is SessionState.Connecting or SessionState.Open or SessionState.Waiting or SessionState.Reconnecting;
+    private bool CanDisconnect() => State is SessionState.Connecting or SessionState.Connected or SessionState.Resting or SessionState.Reconnecting;
     [RelayCommand]
     private void Duplicate() => Shell.Duplicate(this);
 
@@ -184,13 +184,13 @@ public sealed partial class TabViewModel : TabItem
         await Shell.ReAuthAsync(this);
     }
 
-    private bool CanReAuth() => Host is RdpSessionHost && State == SessionState.Open;
+    private bool CanReAuth() => Host is RdpSessionHost && State == SessionState.Connected;
 
     [RelayCommand(CanExecute = nameof(CanSendBreak))]
     private void SendBreak() => (Host as SerialSessionHost)?.SendBreak();
     [RelayCommand(CanExecute = nameof(IsZoomed))]
     private void ResetZoom() => Shell.ResetZoom(this);
-    private bool CanSendBreak() => Host is SerialSessionHost && State == SessionState.Open;
+    private bool CanSendBreak() => Host is SerialSessionHost && State == SessionState.Connected;
     private void OnControllerStateChanged(SessionState s)
     {
         // Setting State re-evaluates CanExecute for SendBreak, Disconnect, Reconnect and ReAuth.
@@ -208,7 +208,7 @@ public sealed partial class TabViewModel : TabItem
     internal void SyncHostVisibility()
     {
         // A local child that ended on its own keeps its host attached.
-        var show = IsActive && WindowShown && (State == SessionState.Open || EndedInTerminal);
+        var show = IsActive && WindowShown && (State == SessionState.Connected || EndedInTerminal);
         // Repeated calls with an unchanged outcome are no-ops, so this is safe to call from
         // activation, state changes and window events alike.
         if (show == _hostShown) return;
@@ -240,14 +240,14 @@ public sealed partial class TabViewModel : TabItem
         string status;
         switch (state)
         {
-            case SessionState.Idle:
+            case SessionState.NotConnected:
                 status = "Not connected";
                 action = "Connect";
                 break;
             case SessionState.Connecting:
                 status = local ? "Starting " + Target + "…" : "Connecting to " + Target + "…";
                 break;
-            case SessionState.Waiting:
+            case SessionState.Resting:
                 status = "Resting";
                 detail = "The session will reconnect when this tab is shown.";
                 action = "Connect";
@@ -281,10 +281,10 @@ public sealed partial class TabViewModel : TabItem
         StatusIsError = isError;
         // The overlay shows only on the active tab, and never while the session is open or a local
         // child's ended output is left on screen.
-        ShowStatus = IsActive && c.State != SessionState.Open && !EndedInTerminal;
+        ShowStatus = IsActive && c.State != SessionState.Connected && !EndedInTerminal;
         StateBrush = c.State switch
         {
-            SessionState.Open => Res<Brush>("OpenDotBrush"),
+            SessionState.Connected => Res<Brush>("OpenDotBrush"),
             SessionState.Connecting or SessionState.Reconnecting => Res<Brush>("WarningBrush"),
             SessionState.Failed => Res<Brush>("ErrorBrush"),
             _ => Res<Brush>("MutedTextBrush"),

@@ -12,6 +12,7 @@ using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
 using DirtyTS.Core.Model;
+using DirtyTS.Core.Secrets;
 using DirtyTS.Core.Storage;
 using DirtyTS.Core.Terminal;
 using DirtyTS.ViewModels;
@@ -56,6 +57,76 @@ public partial class ConnectionDialog : Window
     /// that key paths are resolved against.
     /// </summary>
     private readonly ConnectionTreeViewModel _vm;
+
+    /// <summary>
+    /// Adds a connection under <paramref name="parent"/> when <paramref name="existing"/> is null,
+    /// otherwise edits it (a prepared duplicate is edited the same way). A managed connection has
+    /// the fields Windows Terminal sync owns locked.
+    /// </summary>
+    public ConnectionDialog(ConnectionTreeViewModel vm, Connection? existing, Folder parent, bool managed)
+    {
+        _vm = vm;
+        _existing = existing;
+        InitializeComponent();
+        InitSerialLists();
+
+        TypeBox.ItemsSource = Enum.GetValues<ConnectionType>();
+        // Every folder that takes new connections, plus the one this connection starts in.
+        var folders = new List<FolderChoice>();
+        void AddFolders(Folder f)
+        {
+            if (f == parent || vm.AcceptsChildren(f)) folders.Add(new FolderChoice(f, Label(vm, f)));
+            foreach (var child in f.Children.OfType<Folder>()) AddFolders(child);
+        }
+        AddFolders(vm.Document.Root);
+        FolderBox.ItemsSource = folders;
+        // Each saved credential is labelled "Name (Username)"; the first is preselected.
+        SavedBox.ItemsSource = vm.Document.Credentials.Select(c => new CredentialChoice(c, $"{c.Name} ({c.Username})")).ToList();
+        SavedBox.SelectedIndex = SavedBox.Items.Count > 0 ? 0 : -1;
+
+        var conn = existing ?? new Connection();
+        NameBox.Text = conn.Name;
+        TypeBox.SelectedItem = conn.Type;
+        HostBox.Text = conn.Host;
+        PortBox.Text = conn.Port?.ToString() ?? "";
+        FolderBox.SelectedItem = folders.FirstOrDefault(f => f.Folder == parent);
+        ColorPicker.SetColor(conn.Color);
+        DescriptionBox.Text = conn.Description ?? "";
+        FontPicker.SetFont(conn.Font?.Family, conn.Font?.Size);
+
+        // A new connection, or one flagged to inherit, starts on From folder; an own credential
+        // wins over a saved id; anything else shows an empty own credential, which saves as none.
+        if (existing == null || existing.InheritCredential)
+            FromFolderRadio.IsChecked = true;
+        else if (existing.SavedCredentialId is { } sid && existing.OwnCredential == null
+                 && SavedBox.Items.Cast<CredentialChoice>().FirstOrDefault(c => c.Credential.Id == sid) is { } found)
+        {
+            SavedRadio.IsChecked = true;
+            SavedBox.SelectedItem = found;
+        }
+        else
+        {
+            OwnRadio.IsChecked = true;
+            if (existing.OwnCredential is { } own)
+            {
+                UserBox.Text = own.Username;
+                PasswordBox.Password = vm.Vault.Get(VaultKeys.Password(own.Id)) ?? "";
+            }
+        }
+
+        DomainBox.Text = conn.Rdp.Domain ?? "";
+        ClipboardBox.IsChecked = conn.Rdp.RedirectClipboard;
+        DrivesBox.IsChecked = conn.Rdp.RedirectDrives;
+        KeyBox.Text = conn.Ssh.PrivateKeyPath ?? "";
+        // The stored passphrase goes back into its box, so saving the edit keeps it.
+        if (existing != null) PassphraseBox.Password = vm.Vault.Get(VaultKeys.KeyPassphrase(existing.Id)) ?? "";
+        if (existing != null) ShowSerial(existing.Serial);
+        CommandLineBox.Text = conn.Local.CommandLine;
+        StartingDirectoryBox.Text = conn.Local.StartingDirectory;
+
+        if (managed) LockSyncedFields();
+        Loaded += (_, _) => { if (managed) DescriptionBox.Focus(); else { NameBox.Focus(); NameBox.SelectAll(); } };
+    }
 
     /// <summary>Windows Terminal sync owns the name, launch command, starting directory, folder
     /// and type of a synced entry, so those fields are locked; the rest stays editable.</summary>

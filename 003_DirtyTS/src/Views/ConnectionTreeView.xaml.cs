@@ -871,12 +871,12 @@ public partial class ConnectionTreeView : UserControl
             case ImportFileKind.Dtsx:
                 await ImportDtsxAsync(vm, app, path);
                 break;
-            case ImportFileKind.Rtsz:
+            case ImportFileKind.RoyalDocument:
                 // Work folders for the one-step conversion are created under this folder.
                 var importDir = LocalPaths.Import;
                 await ImportFromRtszAsync(vm, path, importDir);
                 break;
-            case ImportFileKind.HandOff:
+            case ImportFileKind.RoyalHandOff:
                 // No cleanup is passed, so ImportHandOffAsync treats the file as the user's own
                 // and deletes it only after a successful import.
                 await ImportHandOffAsync(vm, path, null);
@@ -913,7 +913,7 @@ public partial class ConnectionTreeView : UserControl
                 var readBytes = File.ReadAllBytes(path);
                 DtsxPayload? ignored;
                 // This first read only classifies the file; its payload is dropped, and its
-                // outcome is checked only for NotDtsx and TooNew.
+                // outcome is checked only for NotDtsx and UnsupportedVersion.
                 return (readBytes, DtsxFile.TryRead(readBytes, "", out ignored));
             });
         }
@@ -925,7 +925,7 @@ public partial class ConnectionTreeView : UserControl
         }
 
         // Not a DirtyTS file - telling the user to try a password would be wrong advice.
-        if (outcome is DtsxReadOutcome.NotDtsx or DtsxReadOutcome.TooNew)
+        if (outcome is DtsxReadOutcome.NotDtsx or DtsxReadOutcome.UnsupportedVersion)
         {
             _ = System.Windows.MessageBox.Show(ImportOwner, DtsxFile.Message(outcome),
                 ImportTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -951,7 +951,7 @@ public partial class ConnectionTreeView : UserControl
             if (attempt == DtsxReadOutcome.Ok) break;
             // Any failure other than a wrong password ends the import with DtsxFile's message for
             // that outcome.
-            if (attempt != DtsxReadOutcome.WrongPassword)
+            if (attempt != DtsxReadOutcome.WrongPasswordOrDamaged)
             {
                 _ = System.Windows.MessageBox.Show(ImportOwner, DtsxFile.Message(attempt),
                     ImportTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1454,7 +1454,7 @@ public partial class ConnectionTreeView : UserControl
             var result = RoyalExportRunner.ParseResult(code, stdout);
             switch (result.Outcome)
             {
-                case RoyalExportOutcome.Success:
+                case RoyalExportOutcome.Ok:
                     // accepted only inside this run's own folder
                     if (IsInside(result.HandOffPath!, runDir) && File.Exists(result.HandOffPath!))
                     {
@@ -1470,7 +1470,7 @@ public partial class ConnectionTreeView : UserControl
                         "Install-Module RoyalDocument.PowerShell -Scope CurrentUser", null);
                     return null;
 
-                case RoyalExportOutcome.WrongPassword:
+                case RoyalExportOutcome.OpenFailed:
                     // The script's stderr is handed to the window for detail.
                     progress.ShowError("The Royal TS document could not be opened. Check the document password.", null, stderr);
                     return null;

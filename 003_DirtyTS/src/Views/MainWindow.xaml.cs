@@ -20,6 +20,7 @@ using DirtyTS.Core.Input;
 using DirtyTS.Diagnostics;
 using DirtyTS.Core.Tabs;
 using DirtyTS.Core.Workspace;
+using WindowState = System.Windows.WindowState;
 
 namespace DirtyTS.Views;
 
@@ -127,6 +128,9 @@ public partial class MainWindow : Window
         Banner.Visibility = parts.Count > 0 || _updatedToVersion != null ? Visibility.Visible : Visibility.Collapsed;
         // "details" only makes sense for the startup message, the one that may carry more to show.
         BannerDetails.Visibility = _startupBanner != null && _startupDetails != null ? Visibility.Visible : Visibility.Collapsed;
+        // "Save" goes with the data-folder message while connections wait for the folder.
+        BannerSave.Visibility = visibleDataFolder != null && TreeView.DataContext is ConnectionTreeViewModel { DataFolder.ConnectionsUnsaved: true }
+            ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>The shell whose tabs this window renders.</summary>
@@ -389,6 +393,14 @@ public partial class MainWindow : Window
     }
 
     private void BannerDetails_Click(object sender, RoutedEventArgs e) => ShowStartupDetails();
+
+    /// <summary>Writes the connections the data folder didn't take; says so when it still can't.</summary>
+    private void BannerSave_Click(object sender, RoutedEventArgs e)
+    {
+        if (Application.Current is App app && !app.SaveUnsavedConnections())
+            MessageBox.Show(this, "The data folder still can't take connections.json. Your connections are kept in memory; try again once the folder is back.",
+                "DirtyTS", MessageBoxButton.OK, MessageBoxImage.Warning);
+    }
 
     private void BannerDismiss_Click(object sender, RoutedEventArgs e)
     {

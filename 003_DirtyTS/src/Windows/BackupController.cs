@@ -167,7 +167,7 @@ public sealed class BackupController : IDisposable
 
     /// <summary>Applies vault, lock, damage, and read-only guards on the UI thread.</summary>
     public void UpdateGuards(bool dataDamaged, string? pauseDetail, BackupPauseReason pauseReason, bool readOnly) =>
-        _scheduler.SetGuards(HasPassword, _vault.Status == VaultStatus.Locked, dataDamaged, readOnly, pauseDetail, pauseReason);
+        _scheduler.SetGuards(HasPassword, _vault.Status == VaultStatus.Unreadable, dataDamaged, readOnly, pauseDetail, pauseReason);
 
     /// <summary>
     /// On exit: one write of the newest local state, when a request has not
@@ -189,7 +189,7 @@ public sealed class BackupController : IDisposable
             {
                 var state = _scheduler.Status.State;
                 // Only these two states allow a write. Paused or guarded states skip it.
-                if (state is BackupState.On or BackupState.PendingChanges)
+                if (state is BackupState.Ok or BackupState.PendingChanges)
                 {
                     if (CaptureOnUi() is { } snapshot)
                     {
@@ -274,7 +274,7 @@ public sealed class BackupController : IDisposable
         var payload = DtsxPayloadBuilder.Capture(
             _tree.Document,
             _vault,
-            new DtsxExportOptions(IncludeCredentials: true, IncludeAppSettings: true),
+            new DtsxExportOptions(IncludePasswords: true, IncludeKeys: true),
             // Key paths resolve against the data folder.
             path => KeyPaths.Resolve(path, _dataRoot));
         return new Captured(payload, password, covers);

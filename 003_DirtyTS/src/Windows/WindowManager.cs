@@ -13,6 +13,7 @@ using DirtyTS.Core.Model;
 using DirtyTS.Core.Workspace;
 using DirtyTS.ViewModels;
 using DirtyTS.Views;
+using WindowState = System.Windows.WindowState;
 
 namespace DirtyTS.Windows;
 
@@ -89,7 +90,7 @@ public sealed class WindowManager
                 if (nodes.Count == 0)
                     continue;
 
-                var window = new MainWindow(plan: null, Main.Shell.CreateSibling());
+                var window = new MainWindow(tree: null, Main.Shell.CreateSibling());
                 window.ApplyBounds(step.Bounds, step.Maximized);
                 // Registered before Show and RestoreTabs, so the collection and title changes
                 // caused by restoring the tabs already reach this manager's handlers.
@@ -143,7 +144,7 @@ public sealed class WindowManager
         height = Math.Min(height, Math.Max(360, work.Height));
 
         // The manual startup location puts the window's top-left corner at screenPos.
-        var window = new MainWindow(plan: null, Main.Shell.CreateSibling())
+        var window = new MainWindow(tree: null, Main.Shell.CreateSibling())
         {
             WindowStartupLocation = WindowStartupLocation.Manual,
             Left = screenPos.X,
@@ -299,7 +300,7 @@ public sealed class WindowManager
 
         w.Shell.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName != nameof(TabShellViewModel.Active))
+            if (e.PropertyName != nameof(ShellViewModel.Active))
                 return;
             HookTitle();
             Changed();
@@ -423,8 +424,8 @@ public sealed class WorkspaceSaver : IDisposable
             store: store,
             canSave: canSave,
             time: TimeProvider.System,
-            ui: a => ui.BeginInvoke(a),
-            background: a => System.Threading.Tasks.Task.Run(a),
+            postToUi: a => ui.BeginInvoke(a),
+            runBackground: a => System.Threading.Tasks.Task.Run(a),
             log: Diagnostics.AppLog.Write);
 
         // Layout changes feed the debounced saves, and the main window's closing triggers the
