@@ -11,7 +11,7 @@ public sealed class BackupTests : IDisposable
     private const string Password = "backup-pw";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "dts-bak-" + Guid.NewGuid().ToString("N"));
     private readonly FakeTimeProvider _time = new();
-    private readonly SemaphoreSlim _written = new(0);
+    private readonly SemaphoreSlim _written = new(0), _snapshotTaken = new(0);
     private int _writes;
     private string? _fingerprint;
 
@@ -30,7 +30,7 @@ public sealed class BackupTests : IDisposable
 
     // The scheduler as the program joins it: each write goes through BackupFileWriter into _dir.
     private BackupScheduler Scheduler(string connection = "web", Func<BackupSnapshot, Task>? write = null) =>
-        new(_time, () => Snapshot(connection), write ?? (s =>
+        new(_time, () => { _snapshotTaken.Release(); return Snapshot(connection); }, write ?? (s =>
         {
             _fingerprint = BackupFileWriter.WriteSnapshot(_dir, "pc", s, _fingerprint, new DateTime(2026, 12, 18, 9, 30, 0));
             Interlocked.Increment(ref _writes);
@@ -57,8 +57,8 @@ public sealed class BackupTests : IDisposable
         _time.Advance(BackupScheduler.DebounceDelay - TimeSpan.FromSeconds(1));
         scheduler.RequestBackup();                      // starts the wait again
         _time.Advance(TimeSpan.FromSeconds(1));
+        Assert.False(await _snapshotTaken.WaitAsync(500));
         Assert.Equal(BackupState.PendingChanges, scheduler.Status.State);
-        Assert.Equal(0, _writes);
 
         _time.Advance(BackupScheduler.DebounceDelay);
         Assert.True(await _written.WaitAsync(TimeSpan.FromSeconds(10)));

@@ -112,7 +112,8 @@ public class SessionTests
         }
         public override void Write(byte[] buffer, int offset, int count) { lock (Written) Written.Write(buffer, offset, count); WriteSeen.Set(); }
         public override void Flush() { }
-        protected override void Dispose(bool disposing) { Closed = true; base.Dispose(disposing); }
+        // Closing releases a blocked read, as closing a port or a pipe does.
+        protected override void Dispose(bool disposing) { Closed = true; Incoming.CompleteAdding(); base.Dispose(disposing); }
         public override bool CanRead => true;
         public override bool CanWrite => true;
         public override bool CanSeek => false;

@@ -46,11 +46,11 @@ public class SshRdpTests
         Directory.CreateDirectory(dir);
         try
         {
-            using var rsa = RSA.Create(2048);
+            using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             var plain = Path.Combine(dir, "plain");
             var locked = Path.Combine(dir, "locked");
-            File.WriteAllText(plain, rsa.ExportRSAPrivateKeyPem());
-            File.WriteAllText(locked, rsa.ExportEncryptedPkcs8PrivateKeyPem("secret",
+            File.WriteAllText(plain, ec.ExportECPrivateKeyPem());
+            File.WriteAllText(locked, ec.ExportEncryptedPkcs8PrivateKeyPem("secret",
                 new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000)));
 
             using (var key = (IDisposable)SshKeyLoader.Load(plain, null)) { }

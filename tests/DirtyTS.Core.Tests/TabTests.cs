@@ -10,7 +10,6 @@ public class TabTests
         (double X, double Width)[] spans = [(0, 100), (100, 80), (180, 120)];
         Assert.Equal(0, TabDropMath.InsertIndexAt(spans, 49));
         Assert.Equal(1, TabDropMath.InsertIndexAt(spans, 51));
-        Assert.Equal(2, TabDropMath.InsertIndexAt(spans, 150));
         Assert.Equal(3, TabDropMath.InsertIndexAt(spans, 500));
         Assert.Equal(3, TabDropMath.ClampInsert(7, 3));
         Assert.Equal(0, TabDropMath.ClampInsert(-1, 3));

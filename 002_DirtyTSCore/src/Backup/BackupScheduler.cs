@@ -2,11 +2,14 @@
  * Decides when the automatic backup writes. A request marks the local state as unwritten and
  * (re)starts a short timer on the TimeProvider, so a burst of edits ends in one write. When the
  * timer fires, one pass runs on a pool thread: it asks the caller for a snapshot and hands it to
- * the caller's writer. Passes never overlap. While a guard holds (no password, an unreadable
- * vault, damaged or missing data, a read-only session) nothing is written and the request is kept
- * for when the guards lift. Every change of the status goes to the status callback, on the thread
- * that made it. FlushAsync writes a waiting request now; FlushWithSnapshot writes a snapshot the
- * caller already holds, waiting no longer than a budget, for the exit.
+ * the caller's writer. Passes never overlap, nor do writes, and a snapshot older than one already
+ * written is never written after it. While a guard holds (no password, an unreadable vault,
+ * damaged or missing data, a read-only session) nothing is written and the request is kept for
+ * when the guards lift. Every change of the status goes to the status callback, on the thread that
+ * made it. FlushAsync writes a waiting request now; FlushWithSnapshot writes a snapshot the caller
+ * already holds, waiting no longer than a budget, for the exit. It waits only for a write under
+ * way, not for a pass still taking its snapshot (which may itself be waiting on the caller's
+ * thread).
  */
 namespace DirtyTS.Core.Backup;
 
@@ -22,8 +25,12 @@ public sealed class BackupScheduler : IDisposable
     private readonly Func<BackupSnapshot, Task> _write;
     private readonly Action<BackupStatus> _statusChanged;
     private readonly object _lock = new();
-    // One pass (snapshot and write) at a time; never disposed, as a pass may still release it.
+    // One pass (snapshot and write) at a time, and one write at a time; never disposed, as a pass
+    // may still release them.
     private readonly SemaphoreSlim _pass = new(1, 1);
+    private readonly SemaphoreSlim _writing = new(1, 1);
+    // Snapshots are numbered as they are taken; _writtenTicket is the newest one written.
+    private long _tickets, _writtenTicket;
 
     private ITimer? _timer;
     private bool _disposed;
@@ -84,25 +91,16 @@ public sealed class BackupScheduler : IDisposable
     /// </summary>
     public bool FlushWithSnapshot(BackupSnapshot snapshot, TimeSpan budget)
     {
+        long ticket;
         lock (_lock)
         {
             if (_disposed || Guarded) return false;
             _timer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            // The caller's snapshot is the newest state, so it covers every waiting request.
+            _pending = false;
+            ticket = ++_tickets;
         }
-        var work = Task.Run(async () =>
-        {
-            if (!await _pass.WaitAsync(budget).ConfigureAwait(false)) return false;
-            try
-            {
-                lock (_lock)
-                {
-                    if (_disposed || Guarded) return false;
-                    _pending = false;
-                }
-                return await WriteAsync(snapshot).ConfigureAwait(false);
-            }
-            finally { _pass.Release(); }
-        });
+        var work = Task.Run(() => WriteAsync(snapshot, ticket, budget));
         return work.Wait(budget) && work.Result;
     }
 
@@ -191,10 +189,12 @@ public sealed class BackupScheduler : IDisposable
         await _pass.WaitAsync().ConfigureAwait(false);
         try
         {
+            long ticket;
             lock (_lock)
             {
                 if (_disposed || !_pending || Guarded) return;
                 _pending = false;
+                ticket = ++_tickets;
             }
             BackupSnapshot? snapshot;
             try { snapshot = _snapshot(); }
@@ -204,25 +204,41 @@ public sealed class BackupScheduler : IDisposable
                 return;
             }
             if (snapshot is null) { Publish(); return; }
-            await WriteAsync(snapshot).ConfigureAwait(false);
+            await WriteAsync(snapshot, ticket, Timeout.InfiniteTimeSpan).ConfigureAwait(false);
         }
         finally { _pass.Release(); }
     }
 
-    private async Task<bool> WriteAsync(BackupSnapshot snapshot)
+    // Writes the snapshot numbered ticket, unless a guard now holds (the request is kept), the
+    // scheduler is disposed, or a newer snapshot was written meanwhile. False unless it wrote.
+    private async Task<bool> WriteAsync(BackupSnapshot snapshot, long ticket, TimeSpan wait)
     {
+        if (!await _writing.WaitAsync(wait).ConfigureAwait(false)) return false;
         try
         {
-            await _write(snapshot).ConfigureAwait(false);
+            lock (_lock)
+            {
+                if (_disposed || ticket < _writtenTicket) return false;
+                if (Guarded) { _pending = true; return false; }
+            }
+            try
+            {
+                await _write(snapshot).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Failed(ex);
+                return false;
+            }
+            lock (_lock)
+            {
+                _lastFailure = null;
+                _writtenTicket = ticket;
+            }
+            Publish();
+            return true;
         }
-        catch (Exception ex)
-        {
-            Failed(ex);
-            return false;
-        }
-        lock (_lock) _lastFailure = null;
-        Publish();
-        return true;
+        finally { _writing.Release(); }
     }
 
     private void Failed(Exception ex)

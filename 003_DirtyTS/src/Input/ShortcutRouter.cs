@@ -21,6 +21,7 @@ public sealed class ShortcutRouter
     private readonly Dispatcher _dispatcher;
     private readonly CommandDeduper _deduper;
 
+    /// <summary>Joins the windows' command requests; <paramref name="time"/> clocks the deduper.</summary>
     public ShortcutRouter(WindowManager windows, Dispatcher dispatcher, TimeProvider time)
     {
         _windows = windows;
@@ -40,6 +41,14 @@ public sealed class ShortcutRouter
             _dispatcher.BeginInvoke(() => Route(from, command));
             return;
         }
+        // A session view hands Ctrl+Alt+Left/Right back as focus running off its edge, which in a
+        // window of tabs moves to the neighbouring tab, so both arrivals dedupe as one command.
+        command = command switch
+        {
+            AppCommand.FocusPrevious => AppCommand.PreviousTab,
+            AppCommand.FocusNext => AppCommand.NextTab,
+            _ => command,
+        };
         if (!_deduper.TryAccept(command)) return;
 
         var target = from ?? _windows.Windows.FirstOrDefault(w => w.IsActive) ?? _windows.Main;

@@ -652,7 +652,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Zero means no direction; negative moves focus to the previous element, positive to the
         // next.
         if (direction == 0 || !Tabs.Contains(t)) return;
-        CommandRequested?.Invoke(direction < 0 ? AppCommand.PreviousTab : AppCommand.NextTab);
+        CommandRequested?.Invoke(direction < 0 ? AppCommand.FocusPrevious : AppCommand.FocusNext);
     }
 
     /// <summary>Tab drag left the strip; the app decides what that means based on the drop point.</summary>

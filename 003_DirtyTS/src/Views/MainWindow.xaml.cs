@@ -81,8 +81,8 @@ public partial class MainWindow : Window
     }
 
     // Dismissible banner texts; a text other than the dismissed one shows again.
-    public void SetBackupBanner(string text) { _backupBanner = text; if (text != _dismissedBackupBanner) _dismissedBackupBanner = null; UpdateBanner(); }
-    public void SetDataFolderBanner(string text) { _dataFolderBanner = text; if (text != _dismissedDataFolderBanner) _dismissedDataFolderBanner = null; UpdateBanner(); }
+    public void SetBackupBanner(string? text) { _backupBanner = text; if (text != _dismissedBackupBanner) _dismissedBackupBanner = null; UpdateBanner(); }
+    public void SetDataFolderBanner(string? text) { _dataFolderBanner = text; if (text != _dismissedDataFolderBanner) _dismissedDataFolderBanner = null; UpdateBanner(); }
     /// <summary>
     /// The update note has no dismissed memory; each call shows it again, even after a dismiss.
     /// </summary>

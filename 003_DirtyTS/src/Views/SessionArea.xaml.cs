@@ -23,7 +23,13 @@ public partial class SessionArea : UserControl
     public void Attach(ShellViewModel shell)
     {
         _shell = shell;
-        shell.HostAdded += host => host.MoveView(ViewPanel);
+        // A new host starts hidden: a terminal view is created visible, and its tab shows it only
+        // once the session is open.
+        shell.HostAdded += host =>
+        {
+            host.MoveView(ViewPanel);
+            host.OnHidden();
+        };
         shell.HostRemoved += host => ViewPanel.Children.Remove(host.View);
         shell.ViewAdded += tab => ViewPanel.Children.Add(tab.View);
         shell.ViewRemoved += tab => ViewPanel.Children.Remove(tab.View);
