@@ -22,7 +22,7 @@ public sealed class DtsxTests : IDisposable
         web.OwnCredential = new Credential { Name = "web", Username = "root" };
         var doc = new ConnectionDocument();
         doc.Root.Children.Add(new Folder { Name = "Servers", Children = [web] });
-        var vault = new MemoryVault();
+        var vault = new FakeVault();
         vault.Set(VaultKeys.Password(web.OwnCredential.Id), "s3cret");
         var hosts = new Dictionary<string, KnownHostEntry> { ["web.lan:22"] = new("ssh-ed25519", "SHA256:abc") };
 
@@ -64,18 +64,5 @@ public sealed class DtsxTests : IDisposable
 
         // Opens, but "{}" is no export.
         Assert.Equal(DtsxReadOutcome.InvalidContent, DtsxFile.TryRead(good, "pw", out _));
-    }
-
-    private sealed class MemoryVault : ICredentialVault
-    {
-        private readonly Dictionary<string, string> _items = new(StringComparer.Ordinal);
-        public string? Get(string key) => _items.GetValueOrDefault(key);
-        public void Set(string key, string secret) => _items[key] = secret;
-        public void Remove(string key) => _items.Remove(key);
-        public void ApplyBatch(IReadOnlyList<KeyValuePair<string, string>> sets, IReadOnlyList<string> removes)
-        {
-            foreach (var (k, v) in sets) _items[k] = v;
-            foreach (var k in removes) _items.Remove(k);
-        }
     }
 }

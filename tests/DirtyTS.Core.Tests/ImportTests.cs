@@ -27,7 +27,7 @@ public sealed class ImportTests
             $$"""{"ID":"{{Guid.NewGuid()}}","ParentID":"{{Doc}}","Type":"RoyalRDSConnection","Name":"dc1","URI":"dc1.lan","Port":3389,"PositionNr":1,"CredentialMode":3,"CredentialId":"{{cred}}"}""",
             $$"""{"ID":"{{Guid.NewGuid()}}","ParentID":"{{folder}}","Type":"RoyalVNCConnection","Name":"kvm","PositionNr":2}""");
         var doc = new ConnectionDocument();
-        var vault = new MemoryVault();
+        var vault = new FakeVault();
 
         ImportResult r = RoyalImporter.Build(RoyalImporter.Parse(json), Unprotect, _ => false, Today);
         Assert.True(ImportApplier.Apply(doc, r, vault, () => true, false, null, null));
@@ -107,17 +107,4 @@ public sealed class ImportTests
     [InlineData("""{"format":"dirtyts-royal-export","version":1,"document":{},"objects":[null]}""")]
     public void Parse_refuses_what_is_not_an_export(string json) =>
         Assert.Throws<FormatException>(() => RoyalImporter.Parse(json));
-
-    private sealed class MemoryVault : ICredentialVault
-    {
-        private readonly Dictionary<string, string> _items = new(StringComparer.Ordinal);
-        public string? Get(string key) => _items.GetValueOrDefault(key);
-        public void Set(string key, string secret) => _items[key] = secret;
-        public void Remove(string key) => _items.Remove(key);
-        public void ApplyBatch(IReadOnlyList<KeyValuePair<string, string>> sets, IReadOnlyList<string> removes)
-        {
-            foreach (var (k, v) in sets) _items[k] = v;
-            foreach (var k in removes) _items.Remove(k);
-        }
-    }
 }

@@ -8,6 +8,7 @@
  * VaultWriteRefusedException.
  */
 using System.Security.Cryptography;
+using DirtyTS.Core.Backup;
 using System.Text.Json;
 
 namespace DirtyTS.Core.Secrets;
@@ -111,23 +112,6 @@ public sealed class DpapiCredentialVault : ICredentialVault
     private void Write(Dictionary<string, string> secrets)
     {
         var bytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(secrets), Entropy, DataProtectionScope.CurrentUser);
-        var temp = _path + ".tmp";
-        try
-        {
-            using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                stream.Write(bytes);
-                stream.Flush(flushToDisk: true);
-            }
-            File.Move(temp, _path, overwrite: true);
-        }
-        catch
-        {
-            // The side file goes; the caller sees the write's own error.
-            try { if (File.Exists(temp)) File.Delete(temp); }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
-            throw;
-        }
+        DtsxFile.Write(_path, bytes);
     }
 }

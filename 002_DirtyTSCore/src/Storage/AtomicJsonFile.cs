@@ -6,6 +6,7 @@
  * so the next save cannot destroy what may be the only copy.
  */
 using System.Text.Json;
+using DirtyTS.Core.Backup;
 
 namespace DirtyTS.Core.Storage;
 
@@ -46,27 +47,8 @@ public static class AtomicJsonFile
     /// Writes <paramref name="value"/> to a side file, then moves it over <paramref name="path"/>.
     /// A failed write (disk full, no access) throws and leaves any existing file as it was.
     /// </summary>
-    public static void Save<T>(string path, T value)
-    {
-        string temp = path + ".tmp";
-        try
-        {
-            using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                JsonSerializer.Serialize(stream, value, Options);
-                stream.Flush(flushToDisk: true);
-            }
-            File.Move(temp, path, overwrite: true);
-        }
-        catch
-        {
-            // Cleanup errors are swallowed so that the original exception is the one the caller sees.
-            try { if (File.Exists(temp)) File.Delete(temp); }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
-            throw;
-        }
-    }
+    public static void Save<T>(string path, T value) =>
+        DtsxFile.Write(path, JsonSerializer.SerializeToUtf8Bytes(value, Options));
 
     private static LoadResult<T> Damaged<T>(string path, Func<T> fresh, string error)
         => new(fresh(), LoadStatus.Corrupt, CopyAside(path), error);

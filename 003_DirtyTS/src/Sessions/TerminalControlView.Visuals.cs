@@ -10,7 +10,7 @@ namespace DirtyTS.Sessions;
 public sealed partial class TerminalControlView
 {
     /// <summary>The first <typeparamref name="T"/> below <paramref name="root"/>, depth first, or null.</summary>
-    private static T? FindVisual<T>(DependencyObject root) where T : DependencyObject
+    internal static T? FindVisual<T>(DependencyObject root) where T : DependencyObject
     {
         var count = VisualTreeHelper.GetChildrenCount(root);
         for (var i = 0; i < count; i++)
