@@ -115,6 +115,17 @@ public sealed class BackupTests : IDisposable
     }
 
     [Fact]
+    public void The_first_guards_announce_the_status_even_when_it_has_not_changed()
+    {
+        var seen = new List<BackupState>();
+        using var scheduler = new BackupScheduler(_time, () => null, _ => Task.CompletedTask, s => seen.Add(s.State));
+        scheduler.SetGuards(false, false, false, false, null, BackupPauseReason.DataDamaged);   // no password yet
+        scheduler.SetGuards(false, false, false, false, null, BackupPauseReason.DataDamaged);
+
+        Assert.Equal([BackupState.Off_NoPassword], seen);   // the banner's "set a backup password", once
+    }
+
+    [Fact]
     public async Task A_failed_write_shows_as_failed_with_its_reason()
     {
         using var scheduler = Scheduler(write: _ => throw new IOException("The disk is full."));

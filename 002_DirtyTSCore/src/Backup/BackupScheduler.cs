@@ -5,11 +5,11 @@
  * the caller's writer. Passes never overlap, nor do writes, and a snapshot older than one already
  * written is never written after it. While a guard holds (no password, an unreadable vault,
  * damaged or missing data, a read-only session) nothing is written and the request is kept for
- * when the guards lift. Every change of the status goes to the status callback, on the thread that
- * made it. FlushAsync writes a waiting request now; FlushWithSnapshot writes a snapshot the caller
- * already holds, waiting no longer than a budget, for the exit. It waits only for a write under
- * way, not for a pass still taking its snapshot (which may itself be waiting on the caller's
- * thread).
+ * when the guards lift. The first status and every change of it go to the status callback, on the
+ * thread that made it. FlushAsync writes a waiting request now; FlushWithSnapshot writes a snapshot
+ * the caller already holds, waiting no longer than a budget, for the exit. It waits only for a
+ * write under way, not for a pass still taking its snapshot (which may itself be waiting on the
+ * caller's thread).
  */
 namespace DirtyTS.Core.Backup;
 
@@ -37,6 +37,8 @@ public sealed class BackupScheduler : IDisposable
     private bool _pending;
     private string? _lastFailure;
     private BackupStatus _status;
+    // False until a status has gone to the callback, so the first one goes even when unchanged.
+    private bool _announced;
 
     // Until SetGuards says otherwise there is no password, so nothing is written.
     private bool _hasPassword, _vaultLocked, _dataDamaged, _readOnly;
@@ -46,7 +48,8 @@ public sealed class BackupScheduler : IDisposable
     /// <param name="time">The clock the debounce runs on.</param>
     /// <param name="snapshot">Called on a pool thread; the state to write, or null for nothing.</param>
     /// <param name="write">Called on a pool thread with the snapshot; a fault counts as a failed write.</param>
-    /// <param name="statusChanged">Called after each change of <see cref="Status"/>.</param>
+    /// <param name="statusChanged">Called with <see cref="Status"/> at the first SetGuards or
+    /// request, even when it hasn't changed, and after each change of it.</param>
     public BackupScheduler(TimeProvider time, Func<BackupSnapshot?> snapshot, Func<BackupSnapshot, Task> write,
         Action<BackupStatus> statusChanged)
     {
@@ -176,9 +179,10 @@ public sealed class BackupScheduler : IDisposable
         lock (_lock)
         {
             now = Compute();
-            if (now == _status) return;
+            if (now == _status && _announced) return;
             _status = now;
             if (_disposed) return;
+            _announced = true;
         }
         _statusChanged(now);
     }

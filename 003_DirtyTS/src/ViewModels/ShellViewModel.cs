@@ -726,9 +726,10 @@ public sealed partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// What reconnect means depends on the session state. A live session is disconnected and
-    /// retried, an idle, disconnected or failed one is retried, and a stored, restored or resting one
-    /// is shown. A prompt comes first when the credential is missing or was rejected, and
-    /// cancelling it leaves the session untouched.
+    /// retried, a disconnected or failed one is retried, and a not yet connected (restored) or
+    /// resting one is shown, which also marks it visible and stops its idle deadline. A prompt
+    /// comes first when the credential is missing or was rejected, and cancelling it leaves the
+    /// session untouched.
     /// </summary>
     public async Task ReconnectAsync(TabViewModel t)
     {
@@ -752,7 +753,6 @@ public sealed partial class ShellViewModel : ObservableObject
                 await c.RetryAsync();
                 break;
             }
-            case SessionState.NotConnected:
             case SessionState.Disconnected:
             {
                 Refresh(t);
@@ -771,6 +771,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 await c.RetryAsync();
                 break;
             }
+            case SessionState.NotConnected:
             case SessionState.Resting:
             {
                 Refresh(t);
