@@ -487,7 +487,11 @@ public partial class App : Application
         {
             // A failed updater is logged and Updates stays null; every later use goes through a
             // null check.
-            Updates = new UpdateController(this, window);
+            var updates = Updates = new UpdateController(this, window);
+            // The footer shows the update status now and again on each change.
+            void ShowUpdateStatus() => window.SetUpdateStatus(Core.Updates.UpdateStatusText.For(updates.Status));
+            ShowUpdateStatus();
+            updates.StatusChanged += ShowUpdateStatus;
         }
         catch (Exception ex)
         {

@@ -1,3 +1,4 @@
+using DirtyTS.Core.Local;
 using DirtyTS.Core.Serial;
 using DirtyTS.Core.Sessions;
 using Microsoft.Extensions.Time.Testing;
@@ -157,5 +158,23 @@ public class SessionTests
         pump.Dispose();
         Assert.Null(error);
         Assert.True(stream.Closed);
+    }
+
+    [Fact]
+    public void Local_console_falls_back_to_ComSpec_and_the_profile_and_Enter_restarts_it()
+    {
+        var shell = Path.Combine(Path.GetTempPath(), "shell.exe");
+        var old = Environment.GetEnvironmentVariable("ComSpec");
+        Environment.SetEnvironmentVariable("ComSpec", shell);
+        try { Assert.Equal(shell, LocalLaunch.CommandLine(" \r\n", Environment.ExpandEnvironmentVariables, File.Exists)); }
+        finally { Environment.SetEnvironmentVariable("ComSpec", old); }
+
+        var home = Path.GetTempPath();
+        var missing = Path.Combine(home, Guid.NewGuid().ToString("N"));
+        Assert.Equal(home, LocalLaunch.StartingDirectory(missing, Environment.ExpandEnvironmentVariables, home, Directory.Exists));
+
+        Assert.True(LocalLaunch.IsRestartKey("\r"u8));
+        Assert.True(LocalLaunch.IsRestartKey("\u001B[13;28;13;1;0;1_"u8));
+        Assert.False(LocalLaunch.IsRestartKey("x"u8));
     }
 }

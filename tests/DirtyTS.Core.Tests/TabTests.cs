@@ -1,4 +1,6 @@
+using DirtyTS.Core.Input;
 using DirtyTS.Core.Tabs;
+using Microsoft.Extensions.Time.Testing;
 
 namespace DirtyTS.Core.Tests;
 
@@ -34,5 +36,32 @@ public class TabTests
         Assert.Equal(2, TabCycle.Step(0, 3, -1));
         Assert.Equal(0, TabCycle.Step(-1, 3, 1));
         Assert.Equal(-1, TabCycle.Step(0, 1, 1));
+    }
+
+    [Fact]
+    public void Global_shortcuts_run_once_per_press_and_pass_unbound_chords()
+    {
+        var filter = new ShortcutKeyFilter();
+        var ctrlAlt = new ModifierState(LCtrl: true, RCtrl: false, LAlt: true, RAlt: false, Shift: false, Win: false);
+        (int Key, AppCommand Command)[] chords =
+            [(0x25, AppCommand.PreviousTab), (0x27, AppCommand.NextTab), (0x46, AppCommand.FocusFilter), (0x57, AppCommand.CloseTab)];
+        foreach (var (key, command) in chords)
+        {
+            Assert.Equal(new ShortcutKeyDown(true, command), filter.KeyDown(key, ctrlAlt, LayoutAltGr.None));
+            // Holding the chord: each auto-repeat is swallowed and runs nothing.
+            Assert.Equal(new ShortcutKeyDown(true, null), filter.KeyDown(key, ctrlAlt, LayoutAltGr.None));
+            Assert.True(filter.KeyUp(key));
+        }
+        // Ctrl+Alt+Shift+Right is no shortcut: down and up both pass.
+        Assert.Equal(default, filter.KeyDown(0x27, ctrlAlt with { Shift = true }, LayoutAltGr.None));
+        Assert.False(filter.KeyUp(0x27));
+
+        // One press seen by the hook and handed back by a terminal runs once; the next press runs.
+        var time = new FakeTimeProvider();
+        var deduper = new CommandDeduper(time);
+        Assert.True(deduper.TryAccept(AppCommand.PreviousTab));
+        Assert.False(deduper.TryAccept(AppCommand.PreviousTab));
+        time.Advance(CommandDeduper.Window);
+        Assert.True(deduper.TryAccept(AppCommand.PreviousTab));
     }
 }

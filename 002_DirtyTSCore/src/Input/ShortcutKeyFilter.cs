@@ -40,17 +40,16 @@ public sealed class ShortcutKeyFilter
         // swallowed match, which marks an auto-repeat.
         bool held = known && _swallowUp[virtualKey];
 
-        // For example, holding Ctrl+Alt+Right runs NextTab once and swallows each repeat, while
-        // holding Ctrl+Alt+Left runs PreviousTab on every repeat.
+        // For example, holding Ctrl+Alt+Right runs NextTab once and swallows each repeat.
         if (known)
             _swallowUp[virtualKey] = run is not null;
 
-        // A repeat of a held swallowed shortcut is swallowed but runs nothing, except the previous-tab command.
+        // A repeat of a held swallowed shortcut is swallowed but runs nothing.
         return run switch
         {
             // No command for this chord: the key passes through.
             null => default,
-            _ when held && run is not (AppCommand.PreviousTab or AppCommand.NoCommand) => new(Swallow: true, Run: null),
+            _ when held => new(Swallow: true, Run: null),
             _ => new(Swallow: true, Run: run),
         };
     }

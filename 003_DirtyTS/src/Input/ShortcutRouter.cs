@@ -3,8 +3,8 @@
  * through FromHook; a window's shell reports the ones a session view raised (a terminal hands
  * Ctrl+Alt+Left/Right back as a focus release) through WindowManager.CommandRequested. Both pass
  * the core's CommandDeduper, so one key press delivered both ways runs once, and then run on the
- * dispatcher through the window's ExecuteShortcut: the window that asked, or for the hook the
- * window in front.
+ * dispatcher through the window's ExecuteShortcut: FocusFilter on the main window (the one with
+ * the tree), a tab command on the window that asked, or for the hook the window in front.
  */
 using System.Windows.Threading;
 using DirtyTS.Core.Input;
@@ -30,7 +30,7 @@ public sealed class ShortcutRouter
         windows.CommandRequested += Route;
     }
 
-    /// <summary>A command the global hook caught; it runs in the window that is in front.</summary>
+    /// <summary>A command the global hook caught; a tab command runs in the window that is in front.</summary>
     public void FromHook(AppCommand command) => Route(null, command);
 
     private void Route(MainWindow? from, AppCommand command)
@@ -51,7 +51,8 @@ public sealed class ShortcutRouter
         };
         if (!_deduper.TryAccept(command)) return;
 
-        var target = from ?? _windows.Windows.FirstOrDefault(w => w.IsActive) ?? _windows.Main;
+        var target = command == AppCommand.FocusFilter ? _windows.Main
+            : from ?? _windows.Windows.FirstOrDefault(w => w.IsActive) ?? _windows.Main;
         // Run after the input that raised it has been handled, so a session view isn't switched
         // away from inside its own key handling.
         _dispatcher.BeginInvoke(DispatcherPriority.Input, () =>

@@ -37,7 +37,7 @@ internal sealed class VelopackUpdateSource : IUpdateSource
         _log = log;
         try
         {
-            _manager = new UpdateManager(new SimpleWebSource("https://releases.example/dirtyts/releases"));
+            _manager = new UpdateManager(new SimpleWebSource(UpdateSchedule.SourceUrl));
             IsInstalled = _manager.IsInstalled;
         }
         catch (Exception ex) // exception audit: this rail is supporting — never kill the app for it

@@ -88,6 +88,9 @@ public partial class MainWindow : Window
     /// </summary>
     public void SetUpdateBanner(string version) { _updatedToVersion = version; UpdateBanner(); }
 
+    /// <summary>Shows the update status line in the footer; a window that never gets one shows no footer.</summary>
+    public void SetUpdateStatus(string text) { UpdateFooter.Text = text; UpdateFooter.Visibility = Visibility.Visible; }
+
     /// <summary>Joins the startup, data-folder and backup messages that aren't dismissed into one line,
     /// followed by the "app was updated" note with a clickable "What's new" link. The banner shows only
     /// when there is something to show.</summary>
