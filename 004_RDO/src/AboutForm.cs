@@ -25,7 +25,7 @@ public sealed class AboutForm : Form {
 	}
 
 	private void linkLabel3_LinkClicked(object sender, EventArgs e) {
-		Process.Start("mailto://admin@support.example");
+		Process.Start("mailto:admin@support.example");
 	}
 
 	protected override void Dispose(bool disposing) {

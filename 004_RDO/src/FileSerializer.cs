@@ -13,25 +13,30 @@ public static partial class FileSerializer
         {
             SerializationFormat type = SerializationFormat.Binary;
             Stream fileStream = null;
+            MemoryStream buffer = new MemoryStream();
             XmlTextWriter textWriter = null;
             try
             {
-                if (!File.Exists(file))
-                    fileStream = File.Open(file, FileMode.Create);
-                else
-                    fileStream = File.Open(file, FileMode.Truncate);
-
+                // Serialised into memory first, so a save that fails partway leaves an existing
+                // file as it was.
                 if (type == SerializationFormat.Xml)
                 {
                     XmlSerializer ser = new XmlSerializer(serialFormat_type);
-                    textWriter = new XmlTextWriter(fileStream, null);
+                    textWriter = new XmlTextWriter(buffer, null);
                     ser.Serialize(textWriter, obj);
+                    textWriter.Flush();
                 }
                 else if (type == SerializationFormat.Binary)
                 {
                     BinaryFormatter serializer = new BinaryFormatter();
-                    serializer.Serialize(fileStream, obj);
+                    serializer.Serialize(buffer, obj);
                 }
+
+                if (!File.Exists(file))
+                    fileStream = File.Open(file, FileMode.Create);
+                else
+                    fileStream = File.Open(file, FileMode.Truncate);
+                buffer.WriteTo(fileStream);
             }
             finally
             {

@@ -122,4 +122,17 @@ public sealed class TreeTests
         Assert.Equal("#ABCDEF", _index.EffectiveColor(_labPc.Id));
         Assert.Null(_index.EffectiveColor(_shell.Id));
     }
+
+    [Fact]
+    public void Duplicate_copies_a_connection_with_its_settings_under_fresh_ids()
+    {
+        _shell.Local.Elevated = true;
+
+        var (copy, map) = TreeCopy.Duplicate(_shell);
+
+        var local = Assert.IsType<Connection>(copy);
+        Assert.Equal(("Shell-copy", "pwsh.exe -NoLogo", true), (local.Name, local.Local.CommandLine, local.Local.Elevated));
+        Assert.Equal([(_shell.Id, copy.Id)], map);
+        Assert.NotEqual(_shell.Id, copy.Id);
+    }
 }

@@ -58,7 +58,7 @@ public static class TreeCopy
                 Ssh = new() { PrivateKeyPath = c.Ssh.PrivateKeyPath },
                 Serial = new() { PortName = c.Serial.PortName, BaudRate = c.Serial.BaudRate, DataBits = c.Serial.DataBits,
                     Parity = c.Serial.Parity, StopBits = c.Serial.StopBits, Handshake = c.Serial.Handshake },
-                Local = new() { CommandLine = c.Local.CommandLine, StartingDirectory = c.Local.StartingDirectory },
+                Local = new() { CommandLine = c.Local.CommandLine, StartingDirectory = c.Local.StartingDirectory, Elevated = c.Local.Elevated },
             },
             _ => throw new NotSupportedException(n.GetType().Name),
         };

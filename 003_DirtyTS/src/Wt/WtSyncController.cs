@@ -57,7 +57,7 @@ internal sealed class WtSyncController : IDisposable
 
     /// <summary>
     /// The last reading held back, and whether any watched file event arrived
-    /// after it was held. A held reading is applied when quiet returns, unless a
+    /// after its read began. A held reading is applied when quiet returns, unless a
     /// watched file changed in the meantime, in which case the files are read
     /// again.
     /// </summary>
@@ -180,9 +180,10 @@ internal sealed class WtSyncController : IDisposable
         {
             do
             {
-                // Cleared before the read starts, so a request arriving during the await sets it
-                // again and is not lost.
+                // Cleared before the read starts, so a request or a file change arriving during the
+                // await sets it again and is not lost.
                 _dirty = false;
+                _changedSinceDeferred = false;
                 WtReadResult result;
                 try
                 {
@@ -223,9 +224,9 @@ internal sealed class WtSyncController : IDisposable
             ConnectionTreeView.IsDragging)
         {
             // A newer deferral overwrites an older one. The restarted timer keeps retrying each
-            // second until neither a modal loop nor a drag is active.
+            // second until neither a modal loop nor a drag is active. A change flagged since this
+            // read began stays flagged, so that tick reads again instead of applying it.
             _deferred = result;
-            _changedSinceDeferred = false;
             Restart();
             return;
         }

@@ -30,9 +30,26 @@ namespace RDO.Data
             SerializationMethod method = SerializationMethod.Binary;
 
             Stream writerFile = null;
+            MemoryStream buffer = new MemoryStream();
             System.Xml.XmlTextWriter toXmlWriter = null;
             try
             {
+                // The object is serialised into memory first, so a save that fails partway leaves
+                // an existing file as it was.
+                if (method == SerializationMethod.XML)
+                {
+                    XmlSerializer x = new XmlSerializer(type);
+                    toXmlWriter = new System.Xml.XmlTextWriter(buffer, null);
+
+                    x.Serialize(toXmlWriter, objectToSerialize);
+                    toXmlWriter.Flush();
+                }
+                else if (method == SerializationMethod.Binary)
+                {
+                    BinaryFormatter binaryWriter = new BinaryFormatter();
+                    binaryWriter.Serialize(buffer, objectToSerialize);
+                }
+
                 // A missing file is created; an existing one is opened with Truncate. This empties
                 // it first, so a shorter save leaves no stale bytes from a longer earlier one.
                 if (!File.Exists(sFilePath))
@@ -43,24 +60,11 @@ namespace RDO.Data
                 {
                     writerFile = File.Open(sFilePath, FileMode.Truncate);
                 }
-
-                if (method == SerializationMethod.XML)
-                {
-                    XmlSerializer x = new XmlSerializer(type);
-                    toXmlWriter = new System.Xml.XmlTextWriter(writerFile, null);
-
-                    x.Serialize(toXmlWriter, objectToSerialize);
-                }
-                else if (method == SerializationMethod.Binary)
-                {
-                    BinaryFormatter binaryWriter = new BinaryFormatter();
-                    binaryWriter.Serialize(writerFile, objectToSerialize);
-                }
+                buffer.WriteTo(writerFile);
             }
             finally
             {
-                // The XML writer wraps the file stream, so it is closed first and can flush into
-                // the stream before the stream itself is closed.
+                // The XML writer wraps the memory buffer, and is closed before the file stream.
                 if (toXmlWriter != null) toXmlWriter.Close();
                 if (writerFile != null)
                 {
