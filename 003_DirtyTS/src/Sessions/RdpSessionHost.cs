@@ -582,7 +582,7 @@ public sealed class RdpSessionHost : ISessionHost
         var reason = RdpDisconnectMapping.Map(discReason, extended, _weDisconnected);
         string? description = null;
         // The control's text description is fetched only for disconnects that map to a reason
-        // other than None.
+        // other than UserRequested.
         if (reason != DropReason.UserRequested)
         {
             try { description = _ocx?.GetErrorDescription((uint)discReason, (uint)extended); }
