@@ -26,13 +26,13 @@ public static class RoyalImporter
 
     public static RoyalExport Parse(string json)
     {
-        RoyalExport? x;
+        RoyalExport? export;
         try
         {
             // The JSON is read twice: once as a document, to see which top-level properties are
             // really present, and once into RoyalExport.
             using var doc = JsonDocument.Parse(json);
-            x = JsonSerializer.Deserialize<RoyalExport>(json, JsonOptions);
+            export = JsonSerializer.Deserialize<RoyalExport>(json, JsonOptions);
             // A JSON 'null' body still parses, and "Format"/"Version" default to
             // null and 0 no matter what, so that alone isn't enough to tell it apart.
             List<string> props = doc.RootElement.ValueKind == JsonValueKind.Object
@@ -52,10 +52,10 @@ public static class RoyalImporter
 
         // A null entry in Objects is refused here, because Build reads every entry's fields
         // without checking for null.
-        if (x is null || x.Format != "dirtyts-royal-export" || x.Version != 1
-            || x.Document is null || x.Objects is null || x.Objects.Any(o => o is null))
+        if (export is null || export.Format != "dirtyts-royal-export" || export.Version != 1
+            || export.Document is null || export.Objects is null || export.Objects.Any(o => o is null))
             throw new FormatException(NotAnExport);
-        return x;
+        return export;
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public static class RoyalImporter
     /// credentials first, then the folder tree, then the RDP and SSH/serial
     /// connections. Anything else is skipped and reported.
     /// </summary>
-    public static ImportResult Build(RoyalExport x, Func<string, string?> unprotect, Func<string, bool> fileExists, DateOnly today)
+    public static ImportResult Build(RoyalExport export, Func<string, string?> unprotect, Func<string, bool> fileExists, DateOnly today)
     {
         var report = new ImportReport();
         var secrets = new List<(string, string)>();
@@ -72,7 +72,7 @@ public static class RoyalImporter
         var root = new Folder { Name = $"Royal TS import {today:yyyy-MM-dd}" };
         // Ordered by PositionNr, then by name ignoring case, with a missing name counting as
         // empty. Where two objects share an ID or a name, this order decides which one is kept.
-        var objects = x.Objects.OrderBy(o => o.PositionNr).ThenBy(o => o.Name ?? "", StringComparer.OrdinalIgnoreCase).ToList();
+        var objects = export.Objects.OrderBy(o => o.PositionNr).ThenBy(o => o.Name ?? "", StringComparer.OrdinalIgnoreCase).ToList();
 
         // Credential names are made unique; a reference by name still looks up
         // the name as it was in the export.
@@ -101,7 +101,7 @@ public static class RoyalImporter
 
         // The document object's own credential setting goes on the new root folder, with an empty
         // path for any report line.
-        AttachCredentials(root, x.Document, "");
+        AttachCredentials(root, export.Document, "");
 
         var folders = objects.Where(o => o.Type == "RoyalFolder").ToList();
         var folderById = new Dictionary<Guid, Folder>();
@@ -117,7 +117,7 @@ public static class RoyalImporter
 
         // Every node added to the tree is recorded here with its source object, because
         // SortChildren looks each child up.
-        var objOf = new Dictionary<TreeNode, RoyalObject>();
+        var sourceOf = new Dictionary<TreeNode, RoyalObject>();
         var placed = new HashSet<Guid>();
         foreach (RoyalObject o in folders)
         {
@@ -126,7 +126,7 @@ public static class RoyalImporter
             // Every Folder already exists at this point, so a child listed before its parent still
             // finds that parent.
             ParentFolderOf(o, o.Name ?? "", true).Children.Add(f);
-            objOf[f] = o;
+            sourceOf[f] = o;
             AttachCredentials(f, o, FolderPath(o.ParentID));
             ApplyMeta(f, o);
             report.Folders++;
@@ -183,7 +183,7 @@ public static class RoyalImporter
             }
             ApplyMeta(conn, o);
             parent.Children.Add(conn);
-            objOf[conn] = o;
+            sourceOf[conn] = o;
         }
 
         // Folders were added before connections, so this re-sort by PositionNr and then name
@@ -275,7 +275,7 @@ public static class RoyalImporter
             return string.Join(Sep, parts);
         }
 
-        Folder ParentFolderOf(RoyalObject o, string name, bool report_)
+        Folder ParentFolderOf(RoyalObject o, string name, bool reportDrop)
         {
             // A folder in a parent loop is never placed under its stored parent, so the tree
             // cannot contain itself.
@@ -286,17 +286,17 @@ public static class RoyalImporter
             // wasn't exported or sits in a cycle; the latter goes to the top as
             // well, but is reported, since placing it there silently would look
             // plausible.
-            if (o.ParentID == x.Document.ID)
+            if (o.ParentID == export.Document.ID)
                 return root;
-            if (report_) Drop(report, "", name, "parent not exported; placed at top");
+            if (reportDrop) Drop(report, "", name, "parent not exported; placed at top");
             return root;
         }
 
         void SortChildren(Folder f)
         {
-            // Every child needs an entry in objOf, or the dictionary lookup throws. Only folders
+            // Every child needs an entry in sourceOf, or the dictionary lookup throws. Only folders
             // are recursed into.
-            f.Children = f.Children.OrderBy(c => objOf[c].PositionNr).ThenBy(c => objOf[c].Name ?? "", StringComparer.OrdinalIgnoreCase).ToList();
+            f.Children = f.Children.OrderBy(c => sourceOf[c].PositionNr).ThenBy(c => sourceOf[c].Name ?? "", StringComparer.OrdinalIgnoreCase).ToList();
             foreach (Folder child in f.Children.OfType<Folder>()) SortChildren(child);
         }
 
