@@ -55,12 +55,12 @@ public sealed record SessionSaveGate(bool CanSaveConnections, bool CanSaveWorksp
         // Connections NewFile in a folder used before gives ConnectionsMissing and so no backup. A
         // corrupt connections file with no copy gives no pause, but it still fails the Corrupt
         // check here.
-        bool knownHostsOk = connections != LoadStatus.Corrupt && knownHosts != LoadStatus.Corrupt
-                            && vault != VaultStatus.Unreadable && !backupResumeNeeded && pause is null;
+        bool canBackup = connections != LoadStatus.Corrupt && knownHosts != LoadStatus.Corrupt
+                         && vault != VaultStatus.Unreadable && !backupResumeNeeded && pause is null;
         // The fourth argument is CanBackup. Example: connections Corrupt with no backup path gives
         // connection saves off, workspace and expansion saves on, backups off, pruning off and
         // PauseBackup null.
-        return new(savesConnections, true, true, knownHostsOk)
+        return new(savesConnections, true, true, canBackup)
         {
             // The one action here that takes something away. If connections were not read there may be real
             // connections on disk this session does not know about, and expanding storage would delete them.
