@@ -37,7 +37,7 @@ public sealed record FolderRow(
         var type = c.Type is ConnectionType.Ssh ? "SSH" : "RDP";
         // Shows the set port or, when none is set, EffectivePort; PortIsDefault marks the second
         // case. E.g. Port null with EffectivePort 22 gives "22" and true.
-        var portText = (c.Port?.ToString() ?? null) ?? (c.EffectivePort.ToString()!);
+        var portText = c.Port?.ToString() ?? c.EffectivePort.ToString();
         return new FolderRow(c.Id, c.Name, kind, type, c.Host, portText, c.Port is null, Credential(c, credentials), desc);
     }
 
