@@ -28,7 +28,7 @@ public sealed record MultiEditState(
         // same subset. A selection with no network connections hands those pools an empty
         // sequence.
         var network = connections.Where(c => ConnectionTypes.IsNetwork(c.Type)).ToList();
-        var rdp = connections.Where(c => ConnectionTypes.IsTerminal(c.Type)).ToList();
+        var terminals = connections.Where(c => ConnectionTypes.IsTerminal(c.Type)).ToList();
         // For example, three selected with two network connections gives Count 3 and
         // NonNetworkCount 1.
         return new MultiEditState(
@@ -38,9 +38,9 @@ public sealed record MultiEditState(
             Type: MultiValue<ConnectionType?>.From(network.Select(c => (ConnectionType?)c.Type)),
             Port: MultiValue<int?>.From(network.Select(c => c.Port == MultiEdit.DefaultPort(c.Type) ? null : c.Port)),
             Credential: MultiValue<CredentialSetting>.From(network.Select(CredentialSetting.Of)),
-            RdpCount: connections.Count - rdp.Count,
-            FontFamily: MultiValue<string>.From(rdp.Select(c => MultiEdit.OwnFamily(c.Font))),
-            FontSize: MultiValue<double?>.From(rdp.Select(c => MultiEdit.OwnSize(c.Font))));
+            RdpCount: connections.Count - terminals.Count,
+            FontFamily: MultiValue<string>.From(terminals.Select(c => MultiEdit.OwnFamily(c.Font))),
+            FontSize: MultiValue<double?>.From(terminals.Select(c => MultiEdit.OwnSize(c.Font))));
     }
 }
 
