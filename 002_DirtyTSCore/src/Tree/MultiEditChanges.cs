@@ -108,10 +108,10 @@ public sealed class MultiEditUndo
     /// </summary>
     private readonly IReadOnlyList<Snapshot> _snapshots;
     /// <summary>
-    /// Pairs of connection Id and vault property key. Rollback never reads it and passes it whole
+    /// Pairs of vault key and the value it held before. Rollback never reads it and passes it whole
     /// to MultiEdit.UndoVault.
     /// </summary>
-    private readonly IReadOnlyList<(string ConnectionId, string PropertyKey)> _vaultJournal;
+    private readonly IReadOnlyList<(string Key, string? Prior)> _vaultJournal;
 
     /// <summary>
     /// Internal, so only code in this assembly builds an undo record. The lists are kept as the
@@ -122,7 +122,7 @@ public sealed class MultiEditUndo
         int nonNetworkSkipped,
         int rdpSkipped,
         IReadOnlyList<Snapshot> snapshots,
-        IReadOnlyList<(string ConnectionId, string PropertyKey)> vaultJournal)
+        IReadOnlyList<(string Key, string? Prior)> vaultJournal)
     {
         Changed = changed;
         NonNetworkSkipped = nonNetworkSkipped;
