@@ -41,8 +41,8 @@ public static class UpdateBanner
     {
         // E.g. "1.2.0-beta1+abc" becomes "1.2.0" with prerelease true. The metadata is cut first
         // so that a '-' inside it isn't read as a prerelease marker.
-        int bang = s.IndexOf('+');                                      // build metadata after '+' is ignored
-        if (bang >= 0) s = s[..bang];
+        int plus = s.IndexOf('+');                                      // build metadata after '+' is ignored
+        if (plus >= 0) s = s[..plus];
         int dash = s.IndexOf('-');
         prerelease = false;                                             // labeled by presence: 1.2.0-beta1 < 1.2.0
         if (dash >= 0) { prerelease = true; s = s[..dash]; }
