@@ -26,16 +26,16 @@ public static class WorkspaceCapture
             var tabs = w.Tabs.Where(seen.Add).ToList();
             // Only the first snapshot marked main is treated as main; a later one is kept as a
             // secondary window if it has tabs.
-            var put = w.IsMain && main is null;
-            if (!put && tabs.Count == 0) continue;
+            var asMain = w.IsMain && main is null;
+            if (!asMain && tabs.Count == 0) continue;
 
             // With tabs [A,B], Active B gives 1, Active C gives 0, and an empty main window gives
             // -1.
             var active = tabs.Count == 0 ? -1
                 : w.Active is { } g && tabs.IndexOf(g) is var m && m >= 0 ? m : 0;
-            var state = new WindowState { IsMain = put, Bounds = w.Bounds, Maximized = w.Maximized, Tabs = tabs, ActiveTab = active };
+            var state = new WindowState { IsMain = asMain, Bounds = w.Bounds, Maximized = w.Maximized, Tabs = tabs, ActiveTab = active };
 
-            if (put) main = state; else others.Add(state);
+            if (asMain) main = state; else others.Add(state);
         }
 
         var list = new List<WindowState>();

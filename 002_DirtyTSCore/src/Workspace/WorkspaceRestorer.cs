@@ -23,10 +23,10 @@ public static class WorkspaceRestorer
     /// i puste okna usuwane. Bez okna glownego tworzone jest domyslne.</summary>
     public static WorkspaceState Plan(WorkspaceState saved, TreeIndex index, IReadOnlyList<ScreenRect> screens)
     {
-        // An empty screen list falls back to one screen, so ui[0] here and screens[0] in
+        // An empty screen list falls back to one screen, so usable[0] here and screens[0] in
         // EnsureVisible always exist.
-        IReadOnlyList<ScreenRect> ui = screens.Count > 0 ? screens : [FallbackScreen];
-        var screen = ui[0];
+        IReadOnlyList<ScreenRect> usable = screens.Count > 0 ? screens : [FallbackScreen];
+        var screen = usable[0];
 
         var claimed = new HashSet<Guid>();
         var result = new List<WindowState>();
@@ -51,17 +51,17 @@ public static class WorkspaceRestorer
 
             // mainTaken is set even if this window ends up with no tabs, so an empty main is kept
             // and any later main becomes a secondary window.
-            var put = w.IsMain && !mainTaken;
-            if (put) mainTaken = true;
-            if (tabs.Count == 0 && !put) continue;
+            var asMain = w.IsMain && !mainTaken;
+            if (asMain) mainTaken = true;
+            if (tabs.Count == 0 && !asMain) continue;
 
             // For example, saved [A,B,C] with active 2 (C) and B gone gives tabs [A,C] and at 1.
             // If C is gone instead, at is -1 and the first tab becomes active.
             var at = active is { } a ? tabs.IndexOf(a) : -1;
             result.Add(new WindowState
             {
-                IsMain = put,
-                Bounds = EnsureVisible(w.Bounds, ui),
+                IsMain = asMain,
+                Bounds = EnsureVisible(w.Bounds, usable),
                 Maximized = w.Maximized,
                 Tabs = tabs,
                 ActiveTab = tabs.Count > 0 ? (at >= 0 ? at : 0) : -1,
