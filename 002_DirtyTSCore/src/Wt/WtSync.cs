@@ -12,7 +12,7 @@ using DirtyTS.Core.Tree;
 namespace DirtyTS.Core.Wt;
 
 /// <summary>
-/// Reconciles a managed folder with what <see cref="WtReader"/> found.
+/// Reconciles a managed folder with what <see cref="WtProfileReader"/> found.
 ///
 /// A tile is matched to its profile by <see cref="LocalOptions.ProfileGuid"/>, not by name or
 /// position: two profiles can share a name and a command line. A tile's name and launch fields
@@ -48,7 +48,7 @@ public static class WtSync
 
         var listed = new HashSet<Guid>();
         var added = new List<(Connection Item, int Pos)>();
-        var replaced = new List<(Connection Folder, Connection From)>();
+        var replaced = new List<(Connection Existing, Connection Updated)>();
         // Keyed by object identity, so the lookup finds exactly the refreshed tile instance,
         // however Connection defines equality.
         var replacement = new Dictionary<Connection, Connection>(ReferenceEqualityComparer.Instance);
@@ -68,11 +68,11 @@ public static class WtSync
                 if (!Differs(tile, p)) continue;
                 // The tile itself stays untouched. Its copy reaches Children through replacement,
                 // and the pair recorded here holds the original tile and then the copy.
-                var was = TreeCopy.Snapshot(tile);
-                was.Type = ConnectionType.Local; // so it compares equal to `p` next time
-                Fill(was, p);
-                replaced.Add((tile, was));
-                replacement[tile] = was;
+                var copy = TreeCopy.Snapshot(tile);
+                copy.Type = ConnectionType.Local; // so it compares equal to `p` next time
+                Fill(copy, p);
+                replaced.Add((tile, copy));
+                replacement[tile] = copy;
             }
             else if (index.Find(p.Guid) is { } held)
             {
