@@ -122,10 +122,10 @@ public static class MultiEdit
 
         // Counts distinct targets the network fields skip because they are not network
         // connections. Both counts are handed to MultiEditUndo.
-        int protocol=changes.TouchesNet?targets.Count(c=>!ConnectionTypes.IsNetwork(c.Type)):0;
+        int nonNetworkSkipped=changes.TouchesNet?targets.Count(c=>!ConnectionTypes.IsNetwork(c.Type)):0;
         // Counts distinct targets the font fields skip because they will not be terminals once the
         // type change is in.
-        int credential=changes.TouchesFont?targets.Count(c=>!ConnectionTypes.IsTerminal(TypeAfter(changes,c))):0;
+        int rdpSkipped=changes.TouchesFont?targets.Count(c=>!ConnectionTypes.IsTerminal(TypeAfter(changes,c))):0;
 
         var (plans,sets,removes)=Decide(changes,targets,vault);
 
@@ -157,7 +157,7 @@ public static class MultiEdit
             if (plan.OwnCredential is not null) plan.OwnCredential.Username=plan.OwnUsername;
             c.Font=plan.Font;
         }
-        return new MultiEditUndo(plans.Select(x=>x.Connection).ToList(),protocol,credential,snapshots,journal);
+        return new MultiEditUndo(plans.Select(x=>x.Connection).ToList(),nonNetworkSkipped,rdpSkipped,snapshots,journal);
     }
 
     private sealed record Plan(Connection Connection,string Color,ConnectionType Type,int? Port,
