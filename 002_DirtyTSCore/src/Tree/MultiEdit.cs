@@ -9,6 +9,7 @@
  */
 using DirtyTS.Core.Model;
 using DirtyTS.Core.Secrets;
+using DirtyTS.Core.Terminal;
 
 namespace DirtyTS.Core.Tree;
 
@@ -115,7 +116,7 @@ public static class MultiEdit
         if (changes.Port is { Value: { } newPort }&&(newPort<1||newPort>65535))
             throw new ArgumentOutOfRangeException(nameof(changes),"Port must be 1–65535 or blank.");
         // Sizes must be whole numbers from 6 to 48, so 12.5 and 5 both throw.
-        if (changes.FontSize is { Value: { } newSize }&&(newSize<6||newSize>48||newSize!=Math.Floor(newSize)))
+        if (changes.FontSize is { Value: { } newSize }&&(newSize<TerminalFonts.MinSize||newSize>TerminalFonts.MaxSize||newSize!=Math.Floor(newSize)))
             throw new ArgumentOutOfRangeException(nameof(changes),"Font size must be a whole number 6–48 or blank.");
 
         var targets=connections.Distinct().ToList();
