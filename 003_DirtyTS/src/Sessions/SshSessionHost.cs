@@ -541,12 +541,11 @@ public sealed class SshSessionHost : ISessionHost
                 // Prefers a SessionAuthException raised by this code, then wraps SSH.NET's
                 // SshAuthenticationException, and otherwise explains that login stopped after the
                 // password went out.
-                var auth = SshConnectFailure.Find<SessionAuthException>(ex) ??
+                return SshConnectFailure.Find<SessionAuthException>(ex) ??
                     (SshConnectFailure.Find<SshAuthenticationException>(ex) is { } renci
                         ? new SessionAuthException($"Authentication failed ({renci.Message})")
                         : new SessionAuthException($"Login did not complete after the password was sent ({detail}). " +
                             "DirtyTS does not retry on its own, so a wrong password cannot lock the account."));
-                return auth;
 
             // The original exception is kept as the inner exception unless the failure was a
             // timeout.
@@ -888,8 +887,7 @@ public sealed class SshSessionHost : ISessionHost
     {
         // Prefers the window hosting the terminal, then the application's main window; the result
         // can still be null, and the message box code handles that.
-        var owner = Window.GetWindow(_view.Element) ?? Application.Current?.MainWindow;
-        return owner;
+        return Window.GetWindow(_view.Element) ?? Application.Current?.MainWindow;
     }
 
     // ------------------------------------------------------------------
