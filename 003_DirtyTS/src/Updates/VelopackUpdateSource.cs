@@ -58,10 +58,9 @@ internal sealed class VelopackUpdateSource : IUpdateSource
         // Throws InvalidOperationException when not installed, so callers are expected to check
         // IsInstalled first.
         var manager = Installed();
-        UpdateInfo? info;
 
         // Keep the network check off the UI thread.
-        info = await Task.Run(() => manager.CheckForUpdatesAsync(), ct).ConfigureAwait(false);
+        UpdateInfo? info = await Task.Run(() => manager.CheckForUpdatesAsync(), ct).ConfigureAwait(false);
         // A check that finds nothing stores null, which turns a later DownloadAsync into a no-op.
         _found = info;
         // Null when no newer release exists. Otherwise this is the target full release's version
