@@ -137,12 +137,11 @@ internal sealed class ConPtyProcess : IDisposable
     {
         try
         {
-            const uint WAIT_OBJECT_0 = 0;
             // Clamped so that no value reaches the API's all-ones infinite timeout. A negative
             // span becomes 0, which only polls, and TimeSpan.MaxValue becomes int.MaxValue
             // milliseconds.
             uint timeoutMs = (uint)Math.Clamp(timeout.TotalMilliseconds, 0, int.MaxValue);
-            return Native.WaitForSingleObject(Process, timeoutMs) == WAIT_OBJECT_0;
+            return Native.WaitForSingleObject(Process, timeoutMs) == Native.WAIT_OBJECT_0;
         }
         catch (ObjectDisposedException)
         {
