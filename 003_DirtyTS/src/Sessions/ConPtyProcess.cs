@@ -298,10 +298,10 @@ internal sealed class ConPtyProcess : IDisposable
 
             // Passed as a StringBuilder because CreateProcessW may write into the command-line
             // buffer.
-            var parsedCommandLine = new StringBuilder(commandLine);
+            var commandLineBuffer = new StringBuilder(commandLine);
             if (!Native.CreateProcessW(
                     null,
-                    parsedCommandLine,
+                    commandLineBuffer,
                     nint.Zero,
                     nint.Zero,
                     false,
