@@ -356,7 +356,7 @@ internal sealed class ConPtyProcess : IDisposable
     private static class Native
     {
         public static readonly nint PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE =
-            (nint)0x00020016;
+            0x00020016;
 
         public const uint EXTENDED_STARTUPINFO_PRESENT = 0x00080000;
         public const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;

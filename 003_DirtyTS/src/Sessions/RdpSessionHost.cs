@@ -537,8 +537,8 @@ public sealed class RdpSessionHost : ISessionHost
             // again because _applied is null.
             var extended = (IMsRdpExtendedSettings)c;
             // Boxed as uint because set_Property takes the value as a VARIANT by reference.
-            object desktopScale = (uint)display.DesktopScale;
-            object deviceScale = (uint)display.DeviceScale;
+            object desktopScale = display.DesktopScale;
+            object deviceScale = display.DeviceScale;
             extended.set_Property("DesktopScaleFactor", ref desktopScale);
             extended.set_Property("DeviceScaleFactor", ref deviceScale);
         }
