@@ -889,14 +889,14 @@ public sealed class RdpSessionHost : ISessionHost
         void Hook(string name, Delegate handler)
         {
             // Each found event and its delegate are recorded so DestroyControl can remove them.
-            var dispatcherEvent = t.GetEvent(name);
-            if (dispatcherEvent is null)
+            var eventInfo = t.GetEvent(name);
+            if (eventInfo is null)
             {
                 AppLog.Write($"{_tag} event {name} missing on {t.Name}");
                 return;
             }
-            dispatcherEvent.AddEventHandler(ax, handler);
-            _hooks.Add((dispatcherEvent, handler));
+            eventInfo.AddEventHandler(ax, handler);
+            _hooks.Add((eventInfo, handler));
         }
     }
 
@@ -916,9 +916,9 @@ public sealed class RdpSessionHost : ISessionHost
         {
             // Handlers come off first, so nothing the control raises during teardown reaches this
             // host.
-            foreach (var (dispatcherEvent, handler) in _hooks)
+            foreach (var (eventInfo, handler) in _hooks)
             {
-                try { dispatcherEvent.RemoveEventHandler(ax, handler); }
+                try { eventInfo.RemoveEventHandler(ax, handler); }
                 catch { }
             }
         }
