@@ -1145,7 +1145,7 @@ public sealed partial class TerminalControlView : ITerminalView, ITerminalViewEx
             if (!this.ScrollBy(rows)) return;
             // A move at the pinned point, flagged as left-button-down, makes the control extend
             // the selection onto the newly scrolled rows.
-            PostMessage(hwnd, WM_MOUSEMOVE, new IntPtr(VK_LBUTTON), reported);
+            PostMessage(hwnd, WM_MOUSEMOVE, new IntPtr(MK_LBUTTON), reported);
         }
         catch (Exception exception)
         {
