@@ -615,11 +615,9 @@ public sealed partial class TerminalControlView : ITerminalView, ITerminalViewEx
         _connectionSet = true;
         ApplyTheme();
 
-        var control = _control;
-        var conn = _connection;
         // Attaching the connection starts the renderer, which then calls
         // Start() on it.
-        control.Connection = conn;
+        _control.Connection = _connection;
     }
 
     /// <summary>
