@@ -40,7 +40,7 @@ internal sealed class VelopackUpdateSource : IUpdateSource
             _manager = new UpdateManager(new SimpleWebSource(UpdateSchedule.SourceUrl));
             IsInstalled = _manager.IsInstalled;
         }
-        catch (Exception ex) // exception audit: this rail is supporting — never kill the app for it
+        catch (Exception ex) // this rail is supporting — never kill the app for it
         {
             _log($"updater unavailable: {ex.GetType().Name}");
             _manager = null;
@@ -92,7 +92,7 @@ internal sealed class VelopackUpdateSource : IUpdateSource
             {
                 return _manager.UpdatePendingRestart?.Version.ToString();
             }
-            catch (Exception ex) // exception audit: never let a pending-update probe take the app down
+            catch (Exception ex) // never let a pending-update probe take the app down
             {
                 _log($"pending update check failed: {ex.GetType().Name}");
                 return null;
@@ -112,7 +112,7 @@ internal sealed class VelopackUpdateSource : IUpdateSource
             _manager.WaitExitThenApplyUpdates(pending, silent: true, restart: false, restartArgs: null);
             _log($"update {pending.Version} will be applied after exit");
         }
-        catch (Exception ex) // exception audit: a failed hand-off just means the next normal start applies it
+        catch (Exception ex) // a failed hand-off just means the next normal start applies it
         {
             _log($"starting the update apply failed: {ex.GetType().Name} 0x{ex.HResult:X8}");
         }
