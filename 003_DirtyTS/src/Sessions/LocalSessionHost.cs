@@ -201,7 +201,7 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
 
         // The composite link lets the caller's cancellation unwind the start itself, not only a Task.Run
         // that has not been scheduled yet (the case the race below can see).
-        var linked = ct.Register(link.Cancel);
+        var registration = ct.Register(link.Cancel);
         try
         {
             Task<ConPtyProcess> startTask;
@@ -278,7 +278,7 @@ public sealed class LocalSessionHost : ISessionHost, ISessionTransport
         {
             // Unregistering ensures that cancelling ct later no longer cancels a link that is
             // already running.
-            linked.Dispose();
+            registration.Dispose();
         }
     }
 
