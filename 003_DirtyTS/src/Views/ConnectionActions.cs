@@ -125,7 +125,7 @@ public sealed class ConnectionActions
         return false;
     }
 
-    /// <summary>A managed copy keeps its fields (DD-03): the edited colour, font and description go back onto
+    /// <summary>A managed copy keeps its fields: the edited colour, font and description go back onto
     /// the live node, everything else is untouched.</summary>
     private void SaveManagedConnection(Guid id, Connection edited)
     {
@@ -165,7 +165,7 @@ public sealed class ConnectionActions
         Tree.EditFolder(folder, draft, null);
     }
 
-    /// <summary>The selected connections at once (T-058): one dialog, and each field applied only where it was
+    /// <summary>The selected connections at once: one dialog, and each field applied only where it was
     /// ticked. Returns false when the selection is not editable that way — fewer than two distinct connections.</summary>
     public bool Edit(IReadOnlyList<TreeNode> nodes)
     {
@@ -192,7 +192,7 @@ public sealed class ConnectionActions
         return true;
     }
 
-    /// <summary>Duplicate the connection or folder <paramref name="node"/> and edit the copy (DD-03).</summary>
+    /// <summary>Duplicate the connection or folder <paramref name="node"/> and edit the copy.</summary>
     public bool Duplicate(TreeNode node)
     {
         if (node is Connection connection)
@@ -247,7 +247,7 @@ public sealed class ConnectionActions
     }
 
     /// <summary>Move the selection to another folder, chosen in the <see cref="MoveToDialog"/> — every selected
-    /// item at once (T-058), so the dialog and the tree's own move see one selection.</summary>
+    /// item at once, so the dialog and the tree's own move see one selection.</summary>
     public void MoveTo(IReadOnlyList<TreeNode> nodes)
     {
         // An empty selection, or one containing any managed node, returns silently. Unlike Delete,
@@ -268,7 +268,7 @@ public sealed class ConnectionActions
     /// <summary>Forget the trusted SSH host key for <paramref name="c"/>, after a single confirmation.</summary>
     public void ForgetHostKey(Connection c)
     {
-        // Direct SSH connections only — port-forward (Tunnel) connections can point at non-SSH targets (DD-06).
+        // Direct SSH connections only — port-forward (Tunnel) connections can point at non-SSH targets.
         if (c.Type != ConnectionType.Ssh)
         {
             return;
@@ -297,11 +297,11 @@ public sealed class ConnectionActions
     /// <summary>Open the credential manager for this document.</summary>
     public void ManageCredentials() => new CredentialsDialog(Tree) { Owner = Owner }.ShowDialog();
 
-    /// <summary>Export the tree or a selection of it to JSON (T-059).</summary>
+    /// <summary>Export the tree or a selection of it to JSON.</summary>
     public void Export() => new ExportDialog(Tree) { Owner = Owner }.ShowDialog();
 
-    /// <summary>Open the application settings (T-066), and apply the one that needs a fresh window (the
-    /// terminal renderer, D-09) then.</summary>
+    /// <summary>Open the application settings, and apply the one that needs a fresh window (the
+    /// terminal renderer) then.</summary>
     public void Settings()
     {
         // Settings need the running App instance; under any other Application the command does
