@@ -1056,7 +1056,7 @@ public partial class ConnectionTreeView : UserControl
         string path, byte[] bytes, string? error)
     {
         if (!FilePasswordDialog.Ask(ImportOwner, path, ImportTitle,
-                "File password (the one chosen when the file was exported, or the backup password)",
+                FilePasswordDialog.DtsxLabel,
                 error, out var password)) return null;
         return Task.Run(() =>
         {
@@ -1337,7 +1337,7 @@ public partial class ConnectionTreeView : UserControl
     {
         // The prompt comes first, so cancelling it creates nothing.
         if (!FilePasswordDialog.Ask(ImportOwner, rtszPath, ImportTitle,
-                "Royal TS document password (leave blank if none)", null, out var password)) return null;
+                FilePasswordDialog.RoyalLabel, null, out var password)) return null;
 
         // Created here as the process working directory and the place the script writes its
         // output.
