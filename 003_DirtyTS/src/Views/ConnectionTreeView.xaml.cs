@@ -911,10 +911,9 @@ public partial class ConnectionTreeView : UserControl
                 // The read and the first TryRead run on a pool thread, so a large file does not
                 // block the UI.
                 var readBytes = File.ReadAllBytes(path);
-                DtsxPayload? ignored;
                 // This first read only classifies the file; its payload is dropped, and its
                 // outcome is checked only for NotDtsx and UnsupportedVersion.
-                return (readBytes, DtsxFile.TryRead(readBytes, "", out ignored));
+                return (readBytes, DtsxFile.TryRead(readBytes, "", out _));
             });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -1827,7 +1826,7 @@ public partial class ConnectionTreeView : UserControl
         }
 
         // The row's bounds in the tree's own coordinates, where the drop line is drawn.
-        var rowBounds = ((Visual)row).TransformToAncestor(Tree).TransformBounds(new Rect(0, 0, row.ActualWidth, height));
+        var rowBounds = row.TransformToAncestor(Tree).TransformBounds(new Rect(0, 0, row.ActualWidth, height));
 
         // RowBounds is taken from the row, so the line can be drawn without looking the container
         // up again.

@@ -80,7 +80,7 @@ public partial class FolderView : UserControl
 		// Only calls SetFocus when the view has a live HwndSource with a non-zero handle;
 		// otherwise WPF focus alone is attempted.
 		if (PresentationSource.FromVisual(this) is HwndSource source
-			&& (nint)source.Handle is var hwnd && hwnd != nint.Zero)
+			&& source.Handle is var hwnd && hwnd != nint.Zero)
 			SetFocus(hwnd);
 		// focus a visible row, so the keyboard drives on from the current scroll position —
 		// scrolling a fresh tab's list back to its top would be wrong, losing what the user
