@@ -278,12 +278,12 @@ public partial class FolderView : UserControl
 		ConnectionTreeView.SetAllowed(NewConnectionItem, true, !accepts);
 		ConnectionTreeView.SetAllowed(NewFolderItem, true, !accepts);
 		// Forget host key acts on a single selected SSH connection.
-		var ssh = n == 1 ? nodes[0] as Connection : null;
+		var single = n == 1 ? nodes[0] as Connection : null;
 		// Non-SSH connections hide Forget host key entirely. An SSH connection shows it, enabled
 		// only when the tree reports a trusted host key for it.
-		var connections = ssh?.Type == ConnectionType.Ssh ? ssh : null;
-		ForgetHostKeyItem.Visibility = connections is null ? Visibility.Collapsed : Visibility.Visible;
-		ForgetHostKeyItem.IsEnabled = connections is not null && (_vm?.Tree.HasTrustedHostKey(connections) ?? false);
+		var ssh = single?.Type == ConnectionType.Ssh ? single : null;
+		ForgetHostKeyItem.Visibility = ssh is null ? Visibility.Collapsed : Visibility.Visible;
+		ForgetHostKeyItem.IsEnabled = ssh is not null && (_vm?.Tree.HasTrustedHostKey(ssh) ?? false);
 	}
 
 	/// <summary>Takes the snapshot the menu was opened with (set at Opened) and clears it, so a
