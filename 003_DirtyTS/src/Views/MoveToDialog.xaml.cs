@@ -54,18 +54,17 @@ public partial class MoveToDialog : Window
         var parents = nodes.Select(n => _index.ParentOf(n.Id)).Distinct().ToList();
         Folder? current = parents.Count == 1 ? parents[0] : null;
 
-        // Recurses depth-first over folder children only, skipping other entries. It never
-        // actually returns null, hence the ! at each call.
-        FolderItem? Add(Folder f, string name)
+        // Recurses depth-first over folder children only, skipping other entries.
+        FolderItem Add(Folder f, string name)
         {
             var item = new FolderItem(f, name,
                 TreeMoves.CanMoveInto(_index, _ids, f) && vm.AcceptsChildren(f), ReferenceEquals(f, current));
             foreach (var child in f.Children.OfType<Folder>())
-                item.Children.Add(Add(child, child.Name)!);
+                item.Children.Add(Add(child, child.Name));
             return item;
         }
 
-        var root = Add(vm.Document.Root, "(root)")!;
+        var root = Add(vm.Document.Root, "(root)");
         // Expanded even without a current folder so the top-level folders show on open.
         root.IsExpanded = true;
         Folders.ItemsSource = new[] { root };
