@@ -49,7 +49,7 @@ public partial class RevealPasswordBox : UserControl
     {
         bool show = IsRevealed;
         // Read before the swap, so focus follows only if the user was typing or clicked the eye.
-        bool kb = Masked.IsKeyboardFocusWithin || Plain.IsKeyboardFocusWithin;
+        bool hadKeyboardFocus = Masked.IsKeyboardFocusWithin || Plain.IsKeyboardFocusWithin;
 
         if (show)
         {
@@ -69,7 +69,7 @@ public partial class RevealPasswordBox : UserControl
         Eye.ToolTip = show ? "Hide password" : "Show password";
         AutomationProperties.SetName(Eye, (string)Eye.ToolTip);
 
-        if (kb || Eye.IsMouseOver)
+        if (hadKeyboardFocus || Eye.IsMouseOver)
         {
             if (show)
             {
