@@ -103,9 +103,9 @@ public partial class CredentialsDialog : Window
         var message = usage.Total > 0
             ? $"The credential \"{c.Name}\" is {char.ToLowerInvariant(effect[0])}{effect[1..]}. Deleting it leaves {hint} without a credential.\n\nDelete anyway?"
             : $"Delete the credential \"{c.Name}\"?";
-        var res = MessageBox.Show(this, message, "Delete credential",
+        var confirmed = MessageBox.Show(this, message, "Delete credential",
             MessageBoxButton.YesNo, usage.Total > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question) == MessageBoxResult.Yes;
-        if (!res)
+        if (!confirmed)
         {
             return;
         }
