@@ -1765,7 +1765,7 @@ public partial class ConnectionTreeView : UserControl
         var p = e.GetPosition(row);
         var height = row.ActualHeight;
         // A point beyond the row, over the item's children area, is no target.
-        if (p.Y is < 0 || p.Y > height) return null;
+        if (p.Y < 0 || p.Y > height) return null;
 
         var over = target.Node;
         // A node dropped onto its own row does nothing.
@@ -1784,7 +1784,7 @@ public partial class ConnectionTreeView : UserControl
             index = folder.Children.Count;
             zone = DropZone.Into;
         }
-        else if (over is Folder { } f && p.Y > height / 2 && target.IsExpanded && f.Children.Count > 0)
+        else if (over is Folder f && p.Y > height / 2 && target.IsExpanded && f.Children.Count > 0)
         {
             // The lower part of an expanded folder with children means its first
             // position, which is where the line below the row visually points.
