@@ -237,18 +237,18 @@ public partial class App : Application
                 return;
             }
         }
-        // limited is true only when the folder is reachable and settings weren't refused. It alone
+        // writable is true only when the folder is reachable and settings weren't refused. It alone
         // decides whether connections and known hosts are read from disk and what the save gate
         // allows; IsSessionWritable exposes it.
-        var limited = sessionWritable && !settingsDamaged;
-        IsSessionWritable = limited;
-        CreateRootsAtStartup(limited);
+        var writable = sessionWritable && !settingsDamaged;
+        IsSessionWritable = writable;
+        CreateRootsAtStartup(writable);
 
         ConnectionStore = new ConnectionStore(Paths.Connections);
         var connectionsSaveable = true;
         // In a read-only session the disk isn't touched: an empty document with NewFile status
         // stands in, so none of the damaged-file branches below fire.
-        var connResult = limited ? ConnectionStore.Load() : new LoadResult<ConnectionDocument>(new ConnectionDocument(), LoadStatus.NewFile, null, null);
+        var connResult = writable ? ConnectionStore.Load() : new LoadResult<ConnectionDocument>(new ConnectionDocument(), LoadStatus.NewFile, null, null);
         var doc = connResult.Value;
         if (connResult.Status == LoadStatus.Corrupt)
         {
@@ -278,7 +278,7 @@ public partial class App : Application
 
         // A data folder that was used before but is now empty isn't a backup the user means
         // to overwrite with an empty tree.
-        var dataFolderMissing = limited && connResult.Status == LoadStatus.NewFile
+        var dataFolderMissing = writable && connResult.Status == LoadStatus.NewFile
             && !Paths.IsDefaultDataRoot && DataFolderUsedBefore();
 
         // Its Status is read right after construction, with no separate load call.
@@ -315,11 +315,11 @@ public partial class App : Application
             }
         }
 
-        // Opened read-only unless limited, and only then probed, so an unreachable folder yields
+        // Opened read-only unless writable, and only then probed, so an unreachable folder yields
         // no known_hosts warning.
-        var knownHosts = new KnownHostsStore(Paths.KnownHosts, readOnly: !limited);
+        var knownHosts = new KnownHostsStore(Paths.KnownHosts, readOnly: !writable);
         var knownHostsStatus = LoadStatus.Loaded;
-        if (limited)
+        if (writable)
         {
             try
             {
@@ -339,7 +339,7 @@ public partial class App : Application
 
         // One gate folds every load result into what may be written this session and whether the
         // automatic backup must pause, and why.
-        SaveGate = SessionSaveGate.For(limited, connResult.Status, connResult.BackupPath,
+        SaveGate = SessionSaveGate.For(writable, connResult.Status, connResult.BackupPath,
             knownHostsStatus, vault.Status, Settings.BackupResumeNeeded,
             SessionSaveGate.ExpectsSavedPasswords(doc), dataFolderMissing);
         if (SaveGate.PauseBackup is { } pauseReason)
