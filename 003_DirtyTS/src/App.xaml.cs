@@ -815,7 +815,7 @@ public partial class App : Application
         try
         {
             // Exception types other than the three caught below reach the caller.
-            Vault!.Set("backup:password", password);
+            Vault!.Set(BackupController.PasswordKey, password);
         }
         catch (VaultWriteRefusedException)
         {
