@@ -380,7 +380,7 @@ public sealed partial class ShellViewModel : ObservableObject
         t.ZoomDelta = TerminalFonts.ZoomDelta(pointSize, t.ZoomDelta, 0);
         // The family becomes null when EffectiveFont names that exact source text, so the host
         // keeps its own default instead of getting an explicit family.
-        var resolved = (Family: familySource == "the built-in default" ? null : family,
+        var resolved = (Family: familySource == TerminalFonts.BuiltInSource ? null : family,
             Points: TerminalFonts.ZoomedPoints(pointSize, t.ZoomDelta));
         if (t.AppliedFont is { } applied && applied.Family == resolved.Family && applied.Size == resolved.Points)
             return;
@@ -455,8 +455,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return null;
         }
 
-        var policy = ReconnectPolicy.Default;
-        var controller = new SessionController(host, policy, IdleTimeoutFor(c), _time);
+        var controller = new SessionController(host, ReconnectPolicy.Default, IdleTimeoutFor(c), _time);
         var brush = TreeNodeViewModel.BrushFromHex(_tree.Index.EffectiveColor(c.Id));
         var tab = new TabViewModel(this, c, controller, host, cred, brush, _time)
         {
