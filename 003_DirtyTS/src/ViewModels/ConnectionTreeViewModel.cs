@@ -601,7 +601,7 @@ public sealed partial class ConnectionTreeViewModel : ObservableObject
         {
             // Through SyncSecret, a null ownPassword leaves the vault as it is and an empty one
             // removes the stored password.
-            if (draft.OwnCredential is { } c1) { SyncSecret(VaultKeys.Password(c1.Id), ownPassword); }
+            if (draft.OwnCredential is { } c) { SyncSecret(VaultKeys.Password(c.Id), ownPassword); }
         }
         catch (Exception ex) when (IsVaultFailure(ex))
         {
