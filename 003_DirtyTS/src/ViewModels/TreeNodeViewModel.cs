@@ -60,7 +60,7 @@ public sealed partial class TreeNodeViewModel : ObservableObject
     /// <summary>The model node; never null. <see cref="Connection"/> / <see cref="Folder"/> give the typed view.</summary>
     public TreeNode Node { get; }
 
-    /// <summary>1 = top-level.</summary>
+    /// <summary>0 = top-level.</summary>
     public int Depth { get; }
 
     /// <summary>The model id, for selection persistence.</summary>
