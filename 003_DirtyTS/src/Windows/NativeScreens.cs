@@ -13,7 +13,7 @@ namespace DirtyTS.Windows;
 
 /// <summary>
 /// Win32 monitor enumeration + placement, restricted to what
-/// WorkspaceDisplayResolver needs (SPEC §10.2, §11.2).
+/// saving and restoring the workspace needs.
 /// </summary>
 internal static class NativeScreens
 {
@@ -35,8 +35,8 @@ internal static class NativeScreens
                 return true;
             }, IntPtr.Zero);
         }
-        // A malformed OS state can yield no monitors or throw; the resolver then
-        // honours the §11.2 fallback (show on the remembered primary).
+        // A malformed OS state can yield no monitors or throw; WorkspaceRestorer then
+        // falls back to a default screen.
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or
                                     MarshalDirectiveException)
         {
@@ -77,7 +77,7 @@ internal static class NativeScreens
     }
 
     /// <summary>
-    /// GetWindowPlacement semantics (SPEC §11.1): <c>rcNormalPosition</c> is
+    /// GetWindowPlacement semantics: <c>rcNormalPosition</c> is
     /// coordinates of the normal (restored) state in workspace-relative
     /// space, even while the window is minimized or maximized. Converted to
     /// absolute screen coordinates for the core's monitor matching. Returns
@@ -126,11 +126,11 @@ internal static class NativeScreens
     public static void SetPlacement(IntPtr hwnd, PixelRect screenRect, bool maximized)
     {
         if (hwnd == IntPtr.Zero) return;
-        const int SW_SHOWNORMAL = 1, SW_SHOWMAXIMIZED = 3; // SPEC §11.2 restores maximized state
+        const int SW_SHOWNORMAL = 1, SW_SHOWMAXIMIZED = 3; // restores maximized state
         // SetWindowPlacement interprets rcNormalPosition in workspace-
-        // relative space (SPEC §11.2): convert from stored absolute
+        // relative space: convert from stored absolute
         // coordinates.
-        var screenRect2 = new RECT
+        var absolute = new RECT
         {
             Left = screenRect.Left, Top = screenRect.Top,
             Right = screenRect.Right, Bottom = screenRect.Bottom
@@ -138,7 +138,7 @@ internal static class NativeScreens
         // The offset comes from the monitor under the absolute rectangle, the same offset
         // GetNormalRect adds. A capture then restore therefore round-trips: an absolute Left of
         // 148 with offset 48 is written as 100.
-        var (dx, dy) = WorkspaceOffset(screenRect2);
+        var (dx, dy) = WorkspaceOffset(absolute);
         var p = new WINDOWPLACEMENT
         {
             length = Marshal.SizeOf<WINDOWPLACEMENT>(),
@@ -147,8 +147,8 @@ internal static class NativeScreens
             ptMaxPosition = new POINT { X = -1, Y = -1 },
             rcNormalPosition = new RECT
             {
-                Left = screenRect2.Left - dx, Top = screenRect2.Top - dy,
-                Right = screenRect2.Right - dx, Bottom = screenRect2.Bottom - dy
+                Left = absolute.Left - dx, Top = absolute.Top - dy,
+                Right = absolute.Right - dx, Bottom = absolute.Bottom - dy
             }
         };
         // The result is not checked; if the call fails, the window stays where it was.

@@ -11,7 +11,7 @@ using System.Security.Principal;
 namespace DirtyTS.Windows;
 
 /// <summary>
-/// One running shell per user session (SPEC §3, §9.1). A named mutex
+/// One running shell per user session. A named mutex
 /// serialises startup; a second launch activates the first instead of
 /// opening another window.
 /// </summary>
@@ -40,7 +40,7 @@ internal static class SingleInstance
             // The mutex already exists. Either another instance genuinely
             // holds it (WaitOne fails, return false) or it is abandoned —
             // its previous owner was force-killed, which is exactly the
-            // post-test-crash case we need to recover from (SPEC §27.4).
+            // post-test-crash case we need to recover from.
             bool acquired;
             // A zero timeout polls without blocking. For an abandoned mutex, the exception comes
             // with ownership granted to this thread.
