@@ -20,10 +20,9 @@ namespace DirtyTS.Core.Tree;
 /// Net and font are split for two reasons: (a) a connection-string
 /// (non-network) connection keeps its own Host/Port/User/Password inside the
 /// string, so it must NOT be silently blanked just because the operator
-/// retyped a network one's fields; and (b) <c>MultiEdit.CommitAsync</c>
-/// refuses the whole set (rather than half-editing it) when Net changes touch
-/// a connection-string row, and counts font changes on connection-string/RDP
-/// rows as skipped.
+/// retyped a network one's fields; and (b) <see cref="MultiEdit.Apply"/>
+/// counts Net changes on connection-string rows, and font changes on
+/// connection-string/RDP rows, as skipped.
 ///
 /// Credential is three-way:
 /// <see cref="CredentialChange.Own"/> puts the same own username/password on
@@ -95,7 +94,7 @@ public sealed record MultiEditChanges
 }
 
 /// <summary>
-/// The pure-model outcome of a <see cref="MultiEdit.CommitAsync"/> call:
+/// The pure-model outcome of a <see cref="MultiEdit.Apply"/> call:
 /// which connections were actually changed, how many selected rows the commit
 /// skipped, and the <see cref="Rollback"/> the host hands to its own
 /// model-level undo record so the changed rows can be reverted.
