@@ -297,7 +297,7 @@ public sealed class ConnectionActions
     /// <summary>Open the credential manager for this document.</summary>
     public void ManageCredentials() => new CredentialsDialog(Tree) { Owner = Owner }.ShowDialog();
 
-    /// <summary>Export the tree or a selection of it to JSON.</summary>
+    /// <summary>Export the tree or a selection of it to a .dtsx file.</summary>
     public void Export() => new ExportDialog(Tree) { Owner = Owner }.ShowDialog();
 
     /// <summary>Open the application settings, and apply the one that needs a fresh window (the
