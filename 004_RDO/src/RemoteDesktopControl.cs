@@ -982,14 +982,14 @@ public sealed partial class RemoteDesktopControl : UserControl
     private void RemoteDesktopLoad(object sender, EventArgs e)
     {
         // The first tick of this timer makes the one automatic connection attempt.
-        _connectionStatus.Enabled = true;
+        _connectionTimer.Enabled = true;
     }
 
     private void ConnectionTimerTick(object sender, EventArgs e)
     {
         // The timer is stopped before Connect so that each load gives only one automatic
         // connection attempt.
-        _connectionStatus.Enabled = false;
+        _connectionTimer.Enabled = false;
         Connect();
         SetFocus();
     }
@@ -1109,7 +1109,7 @@ public sealed partial class RemoteDesktopControl : UserControl
     {
         RemoteClientComponents = new System.ComponentModel.Container();
         _parentPanel = new Panel();
-        _connectionStatus = new Timer(RemoteClientComponents);
+        _connectionTimer = new Timer(RemoteClientComponents);
         contextMenu = new ContextMenuStrip(RemoteClientComponents);
         ActiveConnectionMenuItem = new ToolStripMenuItem();
         _connectionToolStripSeparator3 = new ToolStripSeparator();
@@ -1130,7 +1130,7 @@ public sealed partial class RemoteDesktopControl : UserControl
         _parentPanel.TabIndex = 5;
         _parentPanel.Paint += FormPaint;
         _parentPanel.EnabledChanged += RdpClient_GotFocus;
-        _connectionStatus.Tick += ConnectionTimerTick;
+        _connectionTimer.Tick += ConnectionTimerTick;
         contextMenu.Font = new Font(ResourceStrings.LoadString(2016610866), 9F);
         contextMenu.Items.AddRange(new ToolStripItem[] { ActiveConnectionMenuItem, _connectionToolStripSeparator3, CloseMenuItem });
         contextMenu.Name = ResourceStrings.LoadString(2016614803);
@@ -1189,7 +1189,7 @@ public sealed partial class RemoteDesktopControl : UserControl
     public AxMsRdpClient8NotSafeForScripting Rdp8Client;
     private System.ComponentModel.IContainer RemoteClientComponents;
     private Panel _parentPanel;
-    private Timer _connectionStatus;
+    private Timer _connectionTimer;
     private ToolStripMenuItem ActiveConnectionMenuItem;
     private ToolStripMenuItem CloseMenuItem;
 
