@@ -1014,7 +1014,7 @@ public sealed partial class RemoteDesktopControl : UserControl
     /// A click on the control re-enables the host panel and brings the client to the front with
     /// focus.
     /// </summary>
-    private void NoAlphaClick(object sender, MouseEventArgs e)
+    private void RemoteDesktopMouseClick(object sender, MouseEventArgs e)
     {
         _parentPanel.Enabled = true;
         switch (AppPaths.RemoteDesktopVersion())
@@ -1046,7 +1046,7 @@ public sealed partial class RemoteDesktopControl : UserControl
     /// <summary>
     /// Entering the control with the mouse re-enables input and moves focus to the client.
     /// </summary>
-    private void RdpClient_VoidMouseEnter(object sender, EventArgs e)
+    private void RemoteDesktopMouseEnter(object sender, EventArgs e)
     {
         _parentPanel.Enabled = true;
         switch (AppPaths.RemoteDesktopVersion())
@@ -1070,11 +1070,11 @@ public sealed partial class RemoteDesktopControl : UserControl
         }
     }
 
-    private void MouseClickHandler(object sender, MouseEventArgs e)
+    private void RemoteDesktopMouseDown(object sender, MouseEventArgs e)
     {
     }
 
-    private void RdpClient_GotFocus(object sender, EventArgs e)
+    private void ParentPanelEnabledChanged(object sender, EventArgs e)
     {
         _ = Enabled;
     }
@@ -1083,12 +1083,12 @@ public sealed partial class RemoteDesktopControl : UserControl
     /// The host panel is disabled while the context menu opens, so the click that opens the menu is
     /// not passed to the remote session.
     /// </summary>
-    private void ConnectionToolStripMenuBeginMenu(object sender, System.ComponentModel.CancelEventArgs e)
+    private void ContextMenuOpening(object sender, System.ComponentModel.CancelEventArgs e)
     {
         _parentPanel.Enabled = false;
     }
 
-    private void FormPaint(object sender, PaintEventArgs e)
+    private void ParentPanelPaint(object sender, PaintEventArgs e)
     {
     }
 
@@ -1128,14 +1128,14 @@ public sealed partial class RemoteDesktopControl : UserControl
         _parentPanel.Name = ResourceStrings.LoadString(2016614795);
         _parentPanel.Size = new Size(501, 463);
         _parentPanel.TabIndex = 5;
-        _parentPanel.Paint += FormPaint;
-        _parentPanel.EnabledChanged += RdpClient_GotFocus;
+        _parentPanel.Paint += ParentPanelPaint;
+        _parentPanel.EnabledChanged += ParentPanelEnabledChanged;
         _connectionTimer.Tick += ConnectionTimerTick;
         contextMenu.Font = new Font(ResourceStrings.LoadString(2016610866), 9F);
         contextMenu.Items.AddRange(new ToolStripItem[] { ActiveConnectionMenuItem, _connectionToolStripSeparator3, CloseMenuItem });
         contextMenu.Name = ResourceStrings.LoadString(2016614803);
         contextMenu.Size = new Size(120, 54);
-        contextMenu.Opening += ConnectionToolStripMenuBeginMenu;
+        contextMenu.Opening += ContextMenuOpening;
         ActiveConnectionMenuItem.Image = ImageResources.DisconnectedMenuRemoteDesktopConnectionImage();
         ActiveConnectionMenuItem.Name = ResourceStrings.LoadString(2016614843);
         ActiveConnectionMenuItem.Size = new Size(119, 22);
@@ -1172,10 +1172,10 @@ public sealed partial class RemoteDesktopControl : UserControl
         Size = new Size(499, 461);
         Load += RemoteDesktopLoad;
         Leave += RemoteDesktopLeave;
-        MouseClick += NoAlphaClick;
-        MouseDown += MouseClickHandler;
+        MouseClick += RemoteDesktopMouseClick;
+        MouseDown += RemoteDesktopMouseDown;
         ControlRemoved += RemoteDesktopControlRemoved;
-        MouseEnter += RdpClient_VoidMouseEnter;
+        MouseEnter += RemoteDesktopMouseEnter;
         contextMenu.ResumeLayout(false);
         ResumeLayout(false);
         PerformLayout();
