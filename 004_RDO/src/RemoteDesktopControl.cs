@@ -1112,7 +1112,7 @@ public sealed partial class RemoteDesktopControl : UserControl
         _connectionTimer = new Timer(RemoteClientComponents);
         contextMenu = new ContextMenuStrip(RemoteClientComponents);
         ActiveConnectionMenuItem = new ToolStripMenuItem();
-        _connectionToolStripSeparator3 = new ToolStripSeparator();
+        _contextMenuSeparator = new ToolStripSeparator();
         CloseMenuItem = new ToolStripMenuItem();
         DisconnectedLabel = new ComponentFactory.Krypton.Toolkit.KryptonRichTextBox();
         contextMenu.SuspendLayout();
@@ -1132,7 +1132,7 @@ public sealed partial class RemoteDesktopControl : UserControl
         _parentPanel.EnabledChanged += ParentPanelEnabledChanged;
         _connectionTimer.Tick += ConnectionTimerTick;
         contextMenu.Font = new Font(ResourceStrings.LoadString(2016610866), 9F);
-        contextMenu.Items.AddRange(new ToolStripItem[] { ActiveConnectionMenuItem, _connectionToolStripSeparator3, CloseMenuItem });
+        contextMenu.Items.AddRange(new ToolStripItem[] { ActiveConnectionMenuItem, _contextMenuSeparator, CloseMenuItem });
         contextMenu.Name = ResourceStrings.LoadString(2016614803);
         contextMenu.Size = new Size(120, 54);
         contextMenu.Opening += ContextMenuOpening;
@@ -1141,8 +1141,8 @@ public sealed partial class RemoteDesktopControl : UserControl
         ActiveConnectionMenuItem.Size = new Size(119, 22);
         ActiveConnectionMenuItem.Text = ResourceStrings.LoadString(2016612816);
         ActiveConnectionMenuItem.Click += RdpClientContextMenuClickConnectMenu;
-        _connectionToolStripSeparator3.Name = ResourceStrings.LoadString(2016610948);
-        _connectionToolStripSeparator3.Size = new Size(116, 6);
+        _contextMenuSeparator.Name = ResourceStrings.LoadString(2016610948);
+        _contextMenuSeparator.Size = new Size(116, 6);
         CloseMenuItem.Image = ImageResources.ClosedProgramImage();
         CloseMenuItem.Name = ResourceStrings.LoadString(2016614494);
         CloseMenuItem.Size = new Size(119, 22);
@@ -1214,7 +1214,7 @@ public sealed partial class RemoteDesktopControl : UserControl
 
     #region Controls
 
-    private ToolStripSeparator _connectionToolStripSeparator3;
+    private ToolStripSeparator _contextMenuSeparator;
 
     public ContextMenuStrip contextMenu;
 
