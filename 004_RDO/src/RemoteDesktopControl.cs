@@ -1076,7 +1076,6 @@ public sealed partial class RemoteDesktopControl : UserControl
 
     private void ParentPanelEnabledChanged(object sender, EventArgs e)
     {
-        _ = Enabled;
     }
 
     /// <summary>
