@@ -1155,7 +1155,7 @@ namespace RDO
             }
         }
 
-        private void testingToolStripMenuItem_Click(object sender, EventArgs e)
+        private void contextMenuItemConnect_Click(object sender, EventArgs e)
         {
             // The item toggles by comparing its text. This only works while OnConnected and
             // OnDisconnected set exactly "Disconnect" and "Connect".
@@ -1315,7 +1315,7 @@ namespace RDO
             contextMenuItemConnect.Name = "contextMenuItemConnect";
             contextMenuItemConnect.Size = new Size(119, 22);
             contextMenuItemConnect.Text = "Connect";
-            contextMenuItemConnect.Click += testingToolStripMenuItem_Click;
+            contextMenuItemConnect.Click += contextMenuItemConnect_Click;
             // 
             // toolStripSeparator1
             // 
