@@ -581,7 +581,7 @@ namespace RDO
             // Holds the decrypted connection password so the gateway can reuse it when
             // GatewayUseConnectionLogin is set. It stays empty when no password is stored or no id
             // card matches.
-            string gatewayPassword = string.Empty;
+            string password = string.Empty;
             RdpClient7.AdvancedSettings8.BitmapPersistence = Convert.ToInt32(remoteDesktopInfo.BitmapCaching);
             RdpClient7.ColorDepth = remoteDesktopInfo.ColorDepth;
             RdpClient7.FullScreenTitle = remoteDesktopInfo.Text + " - " + remoteDesktopInfo.Host;
@@ -602,13 +602,13 @@ namespace RDO
                         RdpClient7.UserName = idCard.IdCardInfo.User.Trim();
                         if (idCard.IdCardInfo.Password != "")
                         {
-                            gatewayPassword = Data.Cryptography.Decrypt(idCard.IdCardInfo.Password);
+                            password = Data.Cryptography.Decrypt(idCard.IdCardInfo.Password);
                         }
 
                         // Unlike clients 5 and 6, an empty password is assigned here too. This
                         // only happens when a matching card was found, because the assignment sits
                         // inside the loop.
-                        RdpClient7.AdvancedSettings8.ClearTextPassword = gatewayPassword;
+                        RdpClient7.AdvancedSettings8.ClearTextPassword = password;
                         break;
                     }
                 }
@@ -622,12 +622,12 @@ namespace RDO
 
                 if (remoteDesktopInfo.Password != "")
                 {
-                    gatewayPassword = Data.Cryptography.Decrypt(remoteDesktopInfo.Password);
+                    password = Data.Cryptography.Decrypt(remoteDesktopInfo.Password);
                 }
 
                 // Assigned even when empty, so a stored empty password clears any earlier value on
                 // the client.
-                RdpClient7.AdvancedSettings8.ClearTextPassword = gatewayPassword;
+                RdpClient7.AdvancedSettings8.ClearTextPassword = password;
             }
 
             if (remoteDesktopInfo.Domain is object)
@@ -707,9 +707,9 @@ namespace RDO
             if (remoteDesktopInfo.GatewayUseConnectionLogin)
             {
                 RdpClient7.TransportSettings3.GatewayUsername = RdpClient7.UserName;
-                if (gatewayPassword != "")
+                if (password != "")
                 {
-                    RdpClient7.TransportSettings3.GatewayPassword = gatewayPassword;
+                    RdpClient7.TransportSettings3.GatewayPassword = password;
                 }
 
                 RdpClient7.TransportSettings3.GatewayDomain = RdpClient7.Domain;
@@ -769,7 +769,7 @@ namespace RDO
             Text = remoteDesktopInfo.Text;
             // Decrypted connection password, kept for reuse as the gateway password. It remains
             // empty if nothing is stored or the id card lookup finds no match.
-            string gatewayPassword = string.Empty;
+            string password = string.Empty;
             RdpClient8.AdvancedSettings9.BitmapPersistence = Convert.ToInt32(remoteDesktopInfo.BitmapCaching);
             RdpClient8.ColorDepth = remoteDesktopInfo.ColorDepth;
             RdpClient8.FullScreenTitle = remoteDesktopInfo.Text + " - " + remoteDesktopInfo.Host;
@@ -790,10 +790,10 @@ namespace RDO
                         RdpClient8.UserName = idCard.IdCardInfo.User.Trim();
                         if (idCard.IdCardInfo.Password != "")
                         {
-                            gatewayPassword = Data.Cryptography.Decrypt(idCard.IdCardInfo.Password);
+                            password = Data.Cryptography.Decrypt(idCard.IdCardInfo.Password);
                         }
 
-                        RdpClient8.AdvancedSettings9.ClearTextPassword = gatewayPassword;
+                        RdpClient8.AdvancedSettings9.ClearTextPassword = password;
                         break;
                     }
                 }
@@ -807,10 +807,10 @@ namespace RDO
 
                 if (remoteDesktopInfo.Password != "")
                 {
-                    gatewayPassword = Data.Cryptography.Decrypt(remoteDesktopInfo.Password);
+                    password = Data.Cryptography.Decrypt(remoteDesktopInfo.Password);
                 }
 
-                RdpClient8.AdvancedSettings9.ClearTextPassword = gatewayPassword;
+                RdpClient8.AdvancedSettings9.ClearTextPassword = password;
             }
 
             if (remoteDesktopInfo.Domain is object)
@@ -884,13 +884,13 @@ namespace RDO
             RdpClient8.TransportSettings3.GatewayProfileUsageMethod = 1u;
             // Order matters as for client 7. This copies UserName and Domain already set on the
             // client and overrides the GatewayDomain assigned at 816. The gateway password is only
-            // set when gatewayPassword is non-empty.
+            // set when password is non-empty.
             if (remoteDesktopInfo.GatewayUseConnectionLogin)
             {
                 RdpClient8.TransportSettings3.GatewayUsername = RdpClient8.UserName;
-                if (gatewayPassword != "")
+                if (password != "")
                 {
-                    RdpClient8.TransportSettings3.GatewayPassword = gatewayPassword;
+                    RdpClient8.TransportSettings3.GatewayPassword = password;
                 }
 
                 RdpClient8.TransportSettings3.GatewayDomain = RdpClient8.Domain;
