@@ -675,7 +675,7 @@ namespace RDO
             RdpClient7.AdvancedSettings8.AuthenticationLevel = remoteDesktopInfo.AuthenticationLevel;
             RdpClient7.AdvancedSettings8.EnableCredSspSupport = remoteDesktopInfo.EnableCredSspSupport;
             // Only two GatewayUsage values set the gateway method: 0 with bypass gives 4, 0
-            // without bypass gives 1's neighbour 0, 8 with bypass gives 2, and 8 without bypass
+            // without bypass gives 0, 8 with bypass gives 2, and 8 without bypass
             // gives 1. Any other GatewayUsage leaves the method at whatever the client already
             // holds. The four tests exclude each other, so at most one of them assigns.
             if (remoteDesktopInfo.GatewayUsage == 0 && remoteDesktopInfo.GatewayBypass)
@@ -883,7 +883,7 @@ namespace RDO
             RdpClient8.TransportSettings3.GatewayDomain = remoteDesktopInfo.GatewayDomain;
             RdpClient8.TransportSettings3.GatewayProfileUsageMethod = 1u;
             // Order matters as for client 7. This copies UserName and Domain already set on the
-            // client and overrides the GatewayDomain assigned at 816. The gateway password is only
+            // client and overrides the GatewayDomain assigned above. The gateway password is only
             // set when password is non-empty.
             if (remoteDesktopInfo.GatewayUseConnectionLogin)
             {
