@@ -975,7 +975,7 @@ namespace RDO
             ContextMenuStrip = contextMenuStrip1;
             // Disconnect reasons 1 and 2 show no error box. Every other reason shows the client's
             // own description, built from the reason and the extended reason. The extended reason
-            // is cast through int to fit the uint parameter.
+            // is cast to fit the uint parameter.
             if (e.discReason != 1 & e.discReason != 2)
             {
                 switch (Data.InternalSettings.RDPVersion)
@@ -984,7 +984,7 @@ namespace RDO
                         {
                             if (RdpClient5 is object)
                             {
-                                ErrorTextBox.Text = RdpClient5.GetErrorDescription((uint)e.discReason, (uint)(int)RdpClient5.ExtendedDisconnectReason);
+                                ErrorTextBox.Text = RdpClient5.GetErrorDescription((uint)e.discReason, (uint)RdpClient5.ExtendedDisconnectReason);
                             }
 
                             break;
@@ -994,7 +994,7 @@ namespace RDO
                         {
                             if (RdpClient6 is object)
                             {
-                                ErrorTextBox.Text = RdpClient6.GetErrorDescription((uint)e.discReason, (uint)(int)RdpClient6.ExtendedDisconnectReason);
+                                ErrorTextBox.Text = RdpClient6.GetErrorDescription((uint)e.discReason, (uint)RdpClient6.ExtendedDisconnectReason);
                             }
 
                             break;
@@ -1004,7 +1004,7 @@ namespace RDO
                         {
                             if (RdpClient7 is object)
                             {
-                                ErrorTextBox.Text = RdpClient7.GetErrorDescription((uint)e.discReason, (uint)(int)RdpClient7.ExtendedDisconnectReason);
+                                ErrorTextBox.Text = RdpClient7.GetErrorDescription((uint)e.discReason, (uint)RdpClient7.ExtendedDisconnectReason);
                             }
 
                             break;
@@ -1013,7 +1013,7 @@ namespace RDO
                         {
                             if (RdpClient8 is object)
                             {
-                                ErrorTextBox.Text = RdpClient8.GetErrorDescription((uint)e.discReason, (uint)(int)RdpClient8.ExtendedDisconnectReason);
+                                ErrorTextBox.Text = RdpClient8.GetErrorDescription((uint)e.discReason, (uint)RdpClient8.ExtendedDisconnectReason);
                             }
 
                             break;
@@ -1284,7 +1284,7 @@ namespace RDO
             // 
             // RDClientContainer
             // 
-            RDClientContainer.Anchor = (AnchorStyles)(AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+            RDClientContainer.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             RDClientContainer.AutoSize = true;
             RDClientContainer.BackColor = Color.Transparent;
             RDClientContainer.Enabled = false;
@@ -1332,7 +1332,7 @@ namespace RDO
             // 
             // ErrorTextBox
             // 
-            ErrorTextBox.Anchor = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Right);
+            ErrorTextBox.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             ErrorTextBox.Location = new Point(151, 361);
             ErrorTextBox.Name = "ErrorTextBox";
             ErrorTextBox.ReadOnly = true;
