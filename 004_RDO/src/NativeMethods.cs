@@ -10,8 +10,7 @@ public static class NativeMethods {
 	[DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
 	public static extern bool SetForegroundWindow(IntPtr hWnd);
 	public static int RegisterFormattedMessage(string format, object[] args) {
-		string message = $"{string.Format(format, args)}";
-		return NativeMethods.RegisterWindowMessage(message);
+		return NativeMethods.RegisterWindowMessage(string.Format(format, args));
 	}
 	public static void ActivateWindow(IntPtr hwnd) {
 		NativeMethods.ShowWindow(hwnd, 5);
