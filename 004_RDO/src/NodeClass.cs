@@ -23,8 +23,8 @@ public sealed class IdCardsNode : TreeNode {
 		if(group.Nodes.Count != 0)
 			for(int index = 0; index < group.Nodes.Count; index++)
 				if(group.Nodes[index].GetType() == typeof (IdCard)) {
-					IdCardNode server = new IdCardNode((IdCard)group.Nodes[index]);
-					Nodes.Add(server);
+					IdCardNode cardNode = new IdCardNode((IdCard)group.Nodes[index]);
+					Nodes.Add(cardNode);
 				}
 	}
 }
