@@ -10,9 +10,9 @@ using ComponentFactory.Krypton.Navigator;
 internal sealed class RemoteDesktopPage : KryptonPage {
 	private RemoteDesktopControl RDP;
 
-	public RemoteDesktopPage(RemoteDesktop ID, IdCardsNode Group) {
-		RDP = new RemoteDesktopControl(ID, Group);
-		Text = ID.Text.ToString();
+	public RemoteDesktopPage(RemoteDesktop remoteDesktop, IdCardsNode idCards) {
+		RDP = new RemoteDesktopControl(remoteDesktop, idCards);
+		Text = remoteDesktop.Text.ToString();
 		ImageSmall = ImageResources.ke();
 		RDP.Dock = DockStyle.Fill;
 		RDP.Enabled = true;
