@@ -12,8 +12,8 @@ public sealed class AboutForm : Form {
 	}
 
 	private void AboutForm_Load(object sender, EventArgs e) {
-		var array = Application.ProductVersion.Split(new char[] { '.' });
-		textLabel.Text = "Версия " + array[0] + "."  + array[1] + "."  + array[2];
+		var versionParts = Application.ProductVersion.Split(new char[] { '.' });
+		textLabel.Text = "Версия " + versionParts[0] + "."  + versionParts[1] + "."  + versionParts[2];
 	}
 
 	private void button1_Click(object sender, EventArgs e) {
