@@ -24,7 +24,7 @@ public sealed class AboutForm : Form {
 		Process.Start("http://www.vendor.example");
 	}
 
-	private void linkLabel3_LinkClicked(object sender, EventArgs e) {
+	private void linkLabel1_LinkClicked(object sender, EventArgs e) {
 		Process.Start("mailto:admin@support.example");
 	}
 
@@ -144,7 +144,7 @@ public sealed class AboutForm : Form {
 		linkLabel1.Size = new Size(109, 20);
 		linkLabel1.TabIndex = 25;
 		linkLabel1.Values.Text = "mailto://admin@support.example";
-		linkLabel1.LinkClicked += linkLabel3_LinkClicked;
+		linkLabel1.LinkClicked += linkLabel1_LinkClicked;
 		button1.Anchor = AnchorStyles.Right;
 		button1.Location = new Point(242, 147);
 		button1.Name = "button1";
