@@ -9,9 +9,9 @@ using System.Runtime.Serialization.Formatters.Binary;
 
 public static partial class FileSerializer
     {
-        public static void Save(string file, Type serialFormat_type, object obj)
+        public static void Save(string file, Type objectType, object obj)
         {
-            SerializationFormat type = SerializationFormat.Binary;
+            SerializationFormat format = SerializationFormat.Binary;
             Stream fileStream = null;
             MemoryStream buffer = new MemoryStream();
             XmlTextWriter textWriter = null;
@@ -19,14 +19,14 @@ public static partial class FileSerializer
             {
                 // Serialised into memory first, so a save that fails partway leaves an existing
                 // file as it was.
-                if (type == SerializationFormat.Xml)
+                if (format == SerializationFormat.Xml)
                 {
-                    XmlSerializer ser = new XmlSerializer(serialFormat_type);
+                    XmlSerializer ser = new XmlSerializer(objectType);
                     textWriter = new XmlTextWriter(buffer, null);
                     ser.Serialize(textWriter, obj);
                     textWriter.Flush();
                 }
-                else if (type == SerializationFormat.Binary)
+                else if (format == SerializationFormat.Binary)
                 {
                     BinaryFormatter serializer = new BinaryFormatter();
                     serializer.Serialize(buffer, obj);
@@ -51,28 +51,28 @@ public static partial class FileSerializer
             }
         }
 
-        public static object Load(string file, Type serialFormat_type)
+        public static object Load(string file, Type objectType)
         {
 
             if (!Directory.Exists(AppPaths.hk()))
                 Directory.CreateDirectory(AppPaths.hk());
 
             if (!File.Exists(file))
-                return Activator.CreateInstance(serialFormat_type);
+                return Activator.CreateInstance(objectType);
 
-            SerializationFormat type = SerializationFormat.Binary;
+            SerializationFormat format = SerializationFormat.Binary;
             Stream fileStream = null;
             object obj = null;
             try
             {
                 fileStream = File.OpenRead(file);
 
-                if (type == SerializationFormat.Xml)
+                if (format == SerializationFormat.Xml)
                 {
-                    XmlSerializer ser = new XmlSerializer(serialFormat_type);
+                    XmlSerializer ser = new XmlSerializer(objectType);
                     obj = ser.Deserialize(fileStream);
                 }
-                else if (type == SerializationFormat.Binary)
+                else if (format == SerializationFormat.Binary)
                 {
                     BinaryFormatter deserializer = new BinaryFormatter();
                     VersionBinder Binder = new VersionBinder();
@@ -83,15 +83,15 @@ public static partial class FileSerializer
             }
             catch (Exception)
             {
-                if (serialFormat_type == typeof(Root))
+                if (objectType == typeof(Root))
                     MessageBox.Show(ResourceStrings.LoadString(2016609686), ResourceStrings.LoadString(2016609378),
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                if (serialFormat_type == typeof(Settings))
+                if (objectType == typeof(Settings))
                     MessageBox.Show(ResourceStrings.LoadString(2016609394), ResourceStrings.LoadString(2016609378),
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                return Activator.CreateInstance(serialFormat_type);
+                return Activator.CreateInstance(objectType);
             }
             finally
             {
